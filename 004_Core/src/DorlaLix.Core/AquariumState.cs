@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace DorlaLix.Core
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum UpgradeType
+    {
+        Capacity,
+        AutoFeeder,
+        Decor,
+    }
+}

@@ -20,7 +20,7 @@ namespace DorlaLix.Core
             new[] { 1.0f, 0.98f, 0.75f, 0.55f, 0.25f, 0.05f },
         };
         /// <summary>Level at or above which the quality particle shows on the bobber.</summary>
-        public Quality DripVisualMinQuality = Quality.Gold;
+        public Quality DripVisualMinQuality = Quality.Radiant;
     }
 
     public static class Economy
@@ -51,7 +51,7 @@ namespace DorlaLix.Core
         public static Quality RollQuality(int baitTier, EconomyConfig eco, Rng rng)
         {
             var chances = eco.QualityChancesByBaitTier;
-            if (chances.Length == 0) return Quality.Trash;
+            if (chances.Length == 0) return Quality.Normal;
             int idx = Math.Max(0, Math.Min(chances.Length - 1, baitTier));
             return QualityInfo.Roll(chances[idx], rng.Next01);
         }

@@ -284,7 +284,7 @@ namespace DorlaLix.Runtime
                     Destroy(go.GetComponent<TankSwim>());
                     go.AddComponent<DeadFloat>().Init(this);
                 }
-                else if (ev.Kind == AqEventKind.AttackEnd)
+                else if (ev.Kind == AqEventKind.AttackEnded)
                 {
                     if (StandInActive)
                         _threat.Leave(ev.Defeated);
@@ -376,7 +376,7 @@ namespace DorlaLix.Runtime
             if (def == null) return;
 
             SpriteFish go = SpriteFish.Create(
-                _cache, def, Quality.Common, transform.position, 1.6f, false);
+                _cache, def, Quality.Normal, transform.position, 1.6f, false);
             if (go == null) return;
             _endedDefeated = null;
             go.transform.SetParent(transform, worldPositionStays: true);

@@ -272,9 +272,9 @@ namespace DorlaLix.Runtime {
             _detailIcon.color = caught ? Color.white : Color.black;
 
             string where = def.Htf.Zone switch {
-                ZoneRule.FreshwaterOnly  => "Freshwater islands",
-                ZoneRule.SaltwaterOnly   => "The last two islands (saltwater)",
-                ZoneRule.RainExclusive   => "Anywhere, while it rains",
+                ZoneRule.Freshwater  => "Freshwater islands",
+                ZoneRule.Saltwater   => "The last two islands (saltwater)",
+                ZoneRule.AnyDuringRain   => "Anywhere, while it rains",
                 _                        => "Anywhere (very rare)"
             };
             string[] tiers = { "Beginner", "Standard", "Professional", "Scientific" };

@@ -206,7 +206,7 @@ namespace DorlaLix.Runtime
         public int Handle(List<AqEvent> events)
         {
             foreach (var ev in events)
-                _console?.Print($"[tank] {ev.Kind} {ev.SpeciesId} {ev.Reason}{(ev.Kind == AqEventKind.Starved ? ev.Defeated ? " (defeated)" : " (timed out)" : "")}");
+                _console?.Print($"[tank] {ev.Kind} {ev.SpeciesId} {ev.Reason}{(ev.Kind == AqEventKind.AttackEnded ? ev.Defeated ? " (defeated)" : " (timed out)" : "")}");
             View.OnEvents(events);
             return events.Count;
         }

@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using DorlaLix.Adapter;
 using DorlaLix.Data;
 using DorlaLix.Runtime;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -72,6 +74,16 @@ public sealed class PluginHost : IDisposable
         EngineLoop.Frame();
     }
 
+    /// <summary>As the game does: it boots, the chainloader loads both plugins' builds, then a hosted world starts.</summary>
+    public void StartWorld(string save = "test")
+    {
+        StandInWorld.Boot();
+        Chainloader.Start(GameRoot, new[] { typeof(Plugin).Assembly.Location, typeof(AdapterPlugin).Assembly.Location });
+        EngineLoop.Frame();
+        StandInWorld.StartHosted(save);
+        EngineLoop.Frame();
+    }
+
     /// <summary>Runs a line in the F8 console as Enter does (opening it with its key first) and returns what it printed.</summary>
     public string Console(string line)
     {
@@ -94,6 +106,7 @@ public sealed class PluginHost : IDisposable
     public void Dispose()
     {
         EngineLoop.Reset();
+        new Harmony(AdapterPlugin.Guid).UnpatchAll(AdapterPlugin.Guid); // the game's process would end here; the tests' goes on
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         try { Directory.Delete(_root, true); }
         catch (IOException) { }

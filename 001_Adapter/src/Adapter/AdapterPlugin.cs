@@ -331,7 +331,7 @@ namespace DorlaLix.Adapter
                     break;
                 case DorlaLix.Core.AqRequestKind.Feed:
                     break; // deliveries counted in OnFood below
-                case DorlaLix.Core.AqRequestKind.Zen:
+                case DorlaLix.Core.AqRequestKind.ToggleZen:
                     Write("zen", ("on", tank?.State.Zen ?? false));
                     break;
             }
@@ -362,8 +362,8 @@ namespace DorlaLix.Adapter
             if (events == null) return;
             foreach (var e in events)
             {
-                if (e.Kind == DorlaLix.Core.AqEventKind.Died) _t.TankDeaths++;
-                else if (e.Kind == DorlaLix.Core.AqEventKind.Attacked)
+                if (e.Kind == DorlaLix.Core.AqEventKind.FishDied) _t.TankDeaths++;
+                else if (e.Kind == DorlaLix.Core.AqEventKind.AttackEnded)
                 {
                     if (e.Defeated) _t.AttacksWon++; else _t.AttacksLost++;
                 }

@@ -391,7 +391,7 @@ namespace DorlaLix.Adapter
         void OnRequest(Peer peer, AqRequest req)
         {
             var host = TankService.Instance?.HostTank;
-            if (req.Kind == AqRequestKind.Snapshot)
+            if (req.Kind == AqRequestKind.SnapshotPlease)
             {
                 if (host == null || Now - peer.LastSnapshot < 2.0) return;
                 Send(peer.Id, _bc.SnapshotFor(host.State, host.Config));
@@ -505,7 +505,7 @@ namespace DorlaLix.Adapter
             if (!ClientLinked) return;
 
             if (_mirror.ShouldAskForSnapshot(Now))
-                Send(_hostId, new AqRequest { Kind = AqRequestKind.Snapshot, RequestId = Guid.NewGuid().ToString("N") });
+                Send(_hostId, new AqRequest { Kind = AqRequestKind.SnapshotPlease, RequestId = Guid.NewGuid().ToString("N") });
             _pending.Expire(Now);
 
             WfFishService.Instance?.RetryRemoteTags();

@@ -251,7 +251,7 @@ internal sealed class WfFishService
         Tag = new WfItemTag
         {
             SpeciesId = ThreatSpecies,
-            Quality = Quality.Worn,
+            Quality = Quality.Normal,
             WeightKg = 1f,
             WeightMultiplier = 1f,
             ItemId = body.ID,
@@ -358,8 +358,8 @@ internal sealed class WfFishService
                 if (c != null && !_fishableFor.ContainsKey(c)) { _fishableFor[c] = w.Fishable; }
                 if (c == null || foreignIds.Contains(c.ID) || !seenBody.Add(c) || !IsRegularBody(c)) { continue; }
                 Type t = c.GetType();
-                Aggression agg = t == typeof(AttackingFish) ? Aggression.Attacking
-                    : t == typeof(RunningFish) ? Aggression.Running : Aggression.Docile;
+                Aggression agg = t == typeof(AttackingFish) ? Aggression.Bite
+                    : t == typeof(RunningFish) ? Aggression.Flee : Aggression.Passive;
                 // Exact types only, so creatures of derived types are left out of the candidates.
                 if (t != typeof(Fish) && t != typeof(AttackingFish) && t != typeof(RunningFish)) { continue; }
                 _bodies.Add((c, BodyLength(c), agg));
@@ -588,7 +588,7 @@ internal sealed class WfFishService
         float bestScore = float.MaxValue;
         foreach (var (body, length, aggression) in _bodies)
         {
-            if (aggression != Aggression.Attacking) { continue; }
+            if (aggression != Aggression.Bite) { continue; }
             float score = Mathf.Abs(Mathf.Log(Mathf.Max(0.05f, length) / 1.6f));
             if (score < bestScore)
             {
@@ -616,7 +616,7 @@ internal sealed class WfFishService
         FishDef def = P.Cache.Find(ThreatSpecies) ?? P.Cache.Defs.OrderByDescending(d => d.Wf.AvgSizeCm).FirstOrDefault();
         if (def != null)
         {
-            WfSkin.Attach(c.gameObject, P.Cache, def, Quality.Worn, 1.6f, false);
+            WfSkin.Attach(c.gameObject, P.Cache, def, Quality.Normal, 1.6f, false);
         }
     }
 
@@ -900,7 +900,7 @@ internal sealed class WfFishService
             int page = Math.Max(1, Math.Min(pages, asked));
             _lineupPage = page;
             var slice = order.Skip((page - 1) * LineupPage).Take(LineupPage).ToList();
-            for (int i = 0; i < slice.Count; i++) { shown.Add(Entry(slice[i], Quality.Worn, (page - 1) * LineupPage + i + 1, bodies)); }
+            for (int i = 0; i < slice.Count; i++) { shown.Add(Entry(slice[i], Quality.Normal, (page - 1) * LineupPage + i + 1, bodies)); }
             what = $"page {page}/{pages}: {string.Join(", ", slice.Select(d => d.Name))}." +
                 (page < pages ? " Screenshot, then wf.lineup next." : " Last page.");
         }
@@ -911,9 +911,9 @@ internal sealed class WfFishService
             int n = order.IndexOf(one) + 1;
             foreach (Quality q in Enum.GetValues(typeof(Quality)))
             {
-                shown.Add(Entry(one, q, n, bodies && q == Quality.Worn));
+                shown.Add(Entry(one, q, n, bodies && q == Quality.Normal));
             }
-            DorlaLix.Runtime.Lineup.Entry shiny = Entry(one, Quality.Worn, n, false);
+            DorlaLix.Runtime.Lineup.Entry shiny = Entry(one, Quality.Normal, n, false);
             shiny.Shiny = true;
             shiny.Label = shiny.Label.Replace($"{n}. ", $"{n}. Shiny ");
             shown.Add(shiny);
@@ -927,13 +927,13 @@ internal sealed class WfFishService
 
     private DorlaLix.Runtime.Lineup.Entry Entry(FishDef def, Quality q, int number, bool withBody)
     {
-        string Kind(Aggression k) => k == Aggression.Attacking ? "bites" : k == Aggression.Running ? "flees" : "calm";
+        string Kind(Aggression k) => k == Aggression.Bite ? "bites" : k == Aggression.Flee ? "flees" : "calm";
         float len = SpriteFish.LengthMeters(def, 1f);
         var body = BodyInfo(def);
         string bodyLine = body == null ? "no body" :
             $"body {body.Value.Body.name} {body.Value.Length:0.0}\u00A0m" +
             (body.Value.Aggression != def.Htf.Aggression ? $", {Kind(body.Value.Aggression)}" : "");
-        string label = $"<b>{number}. {(q == Quality.Worn ? "" : q + " ")}{def.Name}</b>\n" +
+        string label = $"<b>{number}. {(q == Quality.Normal ? "" : q + " ")}{def.Name}</b>\n" +
                        $"{def.Wf.Pool}{(def.Htf.UltraRare ? ", ultra-rare" : "")} | {len:0.0}\u00A0m | {Kind(def.Htf.Aggression)}\n{bodyLine}";
 
         GameObject model = null;

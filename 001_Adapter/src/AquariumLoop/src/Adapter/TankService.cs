@@ -681,7 +681,7 @@ namespace DorlaLix.Adapter
                     Label = $"{label} {f.WeightKg:0.#} kg",
                     Enabled = !_tank.AttackActive,
                     OnClick = () =>
-                        Request(AqRequestKind.Out, q => q.Uid = uid,
+                        Request(AqRequestKind.TakeOut, q => q.Uid = uid,
                                 r => Say(r, $"{label} is lying next to you"))
                 });
             }
@@ -720,7 +720,7 @@ namespace DorlaLix.Adapter
                     // captured for the wording: a host's own Request fires done() before returning,
                     // so by then the state is already toggled
                     bool wasZen = _tank.State.Zen;
-                    Request(AqRequestKind.Zen, null, r => Say(r, wasZen ? "Zen mode off" : "Zen mode on: no attacks, 10% food and income"));
+                    Request(AqRequestKind.ToggleZen, null, r => Say(r, wasZen ? "Zen mode off" : "Zen mode on: no attacks, 10% food and income"));
                 }
             });
 
@@ -809,7 +809,7 @@ namespace DorlaLix.Adapter
             {
                 Label = "Pick up and move (host)",
                 Enabled = Game.IsHost && !_client && !_tank.AttackActive,
-                OnClick = () => Request(AqRequestKind.Pickup, null, r =>
+                OnClick = () => Request(AqRequestKind.Pack, null, r =>
                 {
                     if (!r.Ok)
                     {
@@ -828,7 +828,7 @@ namespace DorlaLix.Adapter
         {
             UpgradeType.Capacity => "Bigger tank",
             UpgradeType.AutoFeeder => "Auto-feeder",
-            UpgradeType.DecorTier => "Decor (+income)",
+            UpgradeType.Decor => "Decor (+income)",
             _ => u.ToString()
         };
 
@@ -980,7 +980,7 @@ namespace DorlaLix.Adapter
                     int baseWorth = Math.Max(1, Mathf.RoundToInt(20f * def.Htf.RelativeWorth));
                     if (_tank.TryDeposit(def.Id, def.Htf.WeightKgMean, (Quality)rng.Next(0, 6),
                                          Identity.SteamId, Identity.Name, baseWorth,
-                                         ref uid, ref error, false, false, 0f, 1f, 1f))
+                                         out uid, out error, false, false, 0f, 1f, 1f))
                     {
                         added++;
                     }

@@ -253,7 +253,7 @@ namespace DorlaLix.Adapter
             bait.transform.localScale = Vector3.one * (0.35f / Mathf.Max(0.01f, span));
             // Sit the lure in the display's middle (the mesh's own centre, not its base) and nudge it clear of the pedestal top.
             bait.transform.localPosition = -best.Mesh.bounds.center * bait.transform.localScale.x + Vector3.up * 0.15f;
-            ShinyLook.Apply(root, shiny: true);
+            ShinyLook.Apply(root, sparkle: true);
             return root;
         }
 
@@ -278,7 +278,7 @@ namespace DorlaLix.Adapter
         {
             if (player != Player.LocalPlayer) return;
             if (Me?.WfLure == true) SetLure(!Me.WfLureOn);
-            else TankService.Instance?.RequestKeyItem(AqRequestKind.BuyLure, false, r => Chat(r.Ok
+            else TankService.Instance?.RequestKeyItem(AqRequestKind.BuyWfLure, false, r => Chat(r.Ok
                 ? $"<b>You bought the Web Fishing Lure!</b> While it's on, only WEBFISHING fish bite. Press {LureKey} to switch it off and on."
                 : "Couldn't buy the Web Fishing Lure: " + r.Error));
         }
@@ -286,13 +286,13 @@ namespace DorlaLix.Adapter
         {
             if (player != Player.LocalPlayer) return;
             if (Me?.ShinyCharm == true) SetCharm(Me.ShinyCharmOff);
-            else TankService.Instance?.RequestKeyItem(AqRequestKind.BuyCharm, false, r => Chat(r.Ok
+            else TankService.Instance?.RequestKeyItem(AqRequestKind.BuyShinyCharm, false, r => Chat(r.Ok
                 ? $"<b><color=#fff6a0>You bought the Shiny Charm!</color></b> Shiny fish are now 1 in 500 for you (bosses stay 1 in 100). Ctrl+{CharmKey} switches it off and on."
                 : "Couldn't buy the Shiny Charm: " + r.Error));
         }
-        private void SetLure(bool on) => TankService.Instance?.RequestKeyItem(AqRequestKind.ToggleLure, on, r => Chat(r.Ok
+        private void SetLure(bool on) => TankService.Instance?.RequestKeyItem(AqRequestKind.SetWfLure, on, r => Chat(r.Ok
             ? on ? "Web Fishing Lure <b>on</b>: only WEBFISHING fish bite." : "Web Fishing Lure <b>off</b>." : "Web Fishing Lure: " + r.Error));
-        private void SetCharm(bool on) => TankService.Instance?.RequestKeyItem(AqRequestKind.ToggleCharm, on, r => Chat(r.Ok
+        private void SetCharm(bool on) => TankService.Instance?.RequestKeyItem(AqRequestKind.SetShinyCharm, on, r => Chat(r.Ok
             ? on ? "Shiny Charm <b>on</b>: shiny fish are 1 in 500 for you." : "Shiny Charm <b>off</b>." : "Shiny Charm: " + r.Error));
 
         private void UpdateInput()
@@ -341,7 +341,7 @@ namespace DorlaLix.Adapter
                 if (Game.ActiveMainIsland < 0) return "stand on a main island";
                 var all = Counters();
                 var me = Player.LocalPlayer != null ? Player.LocalPlayer.Transform : null;
-                var pick = FindShop(out _);
+                var pick = FindShop(out var _);
                 var lines = all.OrderBy(p => me != null ? Flat(p.transform.position - me.position) : 0f).Take(20)
                     .Select(p => $"{(p == pick ? "* " : "  ")}{p.name.Replace("(Purchasable)", "").Trim()} [{p.GetType().Name}], {FromMe(p.transform.position)}, {Neighbours(p, all)} counters around").ToList();
                 lines.Insert(0, $"island {Game.ActiveMainIsland}: {all.Count} counters (* = where the Web Fishing Lure stand goes)");
@@ -391,7 +391,7 @@ namespace DorlaLix.Adapter
                 }
                 if (inverted && !ShinyLook.Is(bait!))
                 {
-                    ShinyLook.Apply(bait!, shiny: false);
+                    ShinyLook.Apply(bait!, sparkle: false);
                     _invertedBaits[id] = bait!;
                 }
             }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using DorlaLix.Adapter;
 using DorlaLix.Data;
@@ -107,6 +109,7 @@ public sealed class PluginHost : IDisposable
     {
         EngineLoop.Reset();
         new Harmony(AdapterPlugin.Guid).UnpatchAll(AdapterPlugin.Guid); // the game's process would end here; the tests' goes on
+        ((IList)typeof(ModUi).GetField("Blockers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear(); // and the windows' checks with it
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         try { Directory.Delete(_root, true); }
         catch (IOException) { }

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using DorlaLix.Adapter;
+using UnityEngine;
+using Xunit;
+
+namespace DorlaLix.Tests.Host;
+
+/// <summary>Jobs 1, 2, 4 and 34 as a player meets them: both plugins loaded by the chainloader into a hosted world.</summary>
+[Collection(PluginHostCollection.Name)]
+public class WorldJobTests
+{
+    [Fact]
+    public void TheLogHoldsTheStartupReportThenTheAdapterSummary()
+    {
+        using var host = new PluginHost();
+        host.StartWorld();
+
+        string log = File.ReadAllText(Path.Combine(host.GameRoot, "BepInEx", "LogOutput.log"));
+        int report = log.IndexOf("[Info   :  DorlaLix] DorlaLix 1.0.0 startup report:\n  config   ", StringComparison.Ordinal);
+        Assert.True(report >= 0 && log.IndexOf("[Info   :DorlaLix Adapter] adapter: 16 hooks ok (", StringComparison.Ordinal) > report, log);
+    }
+
+    [Fact]
+    public void AKeyEditedInTheFileTheFirstStartWroteIsUsedAfterARestart()
+    {
+        string cfg;
+        using (var first = new PluginHost())
+        {
+            first.StartWorld();
+            cfg = File.ReadAllText(first.ConfigPath(AdapterPlugin.Guid));
+        }
+        using var host = new PluginHost();
+        host.Config(AdapterPlugin.Guid, cfg.Replace("PlaceAquarium = P", "PlaceAquarium = K"));
+        host.StartWorld();
+
+        Assert.Contains("You're carrying the aquarium: press [K] to place it", EngineLoop.Screen());
+        EngineLoop.Press(KeyCode.K);
+        EngineLoop.Frame();
+        EngineLoop.Frame();
+        Assert.Contains("Placing the aquarium", EngineLoop.Screen());
+    }
+
+    [Fact]
+    public void TheAdaptersCommandsJoinTheConsoleAndItsCheatsAreGated()
+    {
+        using var host = new PluginHost();
+        host.StartWorld();
+
+        string help = host.Console("help");
+        Assert.Contains("tank.status ", help);
+        Assert.DoesNotContain("tank.fill", help);
+        Assert.StartsWith("that's a cheat/test command: set [Debug] Commands = true", host.Console("tank.fill"));
+    }
+
+    [Fact]
+    public void WhileTheConsoleIsOpenThePlayerCannotUseThings()
+    {
+        using var host = new PluginHost();
+        host.StartWorld();
+
+        EngineLoop.Press(KeyCode.F8);
+        EngineLoop.Frame();
+        Assert.True(StandInWorld.Me.BlockInputs);
+        Assert.False(StandInWorld.LookAt("Worm Shop"));
+        EngineLoop.Press(KeyCode.Escape);
+        EngineLoop.Frame();
+        Assert.False(StandInWorld.Me.BlockInputs);
+        Assert.True(StandInWorld.LookAt("Worm Shop"));
+    }
+}

@@ -41,6 +41,8 @@ public static class StandInWorld
         ("Worm", 10, new[] { ("Perch", 40f), ("Carp", 25f), ("Trout", 20f), ("Crayfish", 10f), ("Old Boot", 5f) }),
         ("Minnow", 40, new[] { ("Carp", 20f), ("Pike", 25f), ("Catfish", 25f), ("Sturgeon", 15f), ("Lake Serpent", 2f) }),
         ("Squid", 100, new[] { ("Mackerel", 35f), ("Tuna", 20f), ("Barracuda", 20f), ("Shore Crab", 25f), ("Gold Coin", 3f), ("Kraken", 2f) }),
+        // A special bait: too few catches to be a general lure.
+        ("Glow Jig", 250, new[] { ("Tuna", 60f), ("Barracuda", 40f) }),
     };
 
     private static readonly string[] IslandNames = { "Pebble Isle", "Reed Island", "Mossy Key", "Coral Atoll", "Storm Reef" };
@@ -337,6 +339,7 @@ public static class StandInWorld
             slot._filter = slot.gameObject.AddComponent<MeshFilter>();
             slot._renderer = slot.gameObject.AddComponent<MeshRenderer>();
             slot._renderer.enabled = false;
+            slot._renderer.sharedMaterial = Paint("Slot", Color.white);
             return slot;
         }).ToArray();
         go.AddComponent<PlayerThinking>();

@@ -38,7 +38,8 @@ namespace UnityEngine
         // A button's text is that of the first active Text on it or below it.
         internal static string LabelOf(Button b) => b.GetComponentInChildren<Text>()?.text ?? "";
 
-        // What the canvases show, depth first from each root object: "[label]" for a button, then each other text.
+        // What the canvases show, depth first from each root object: "[label]" for a button, then each other text. As in
+        // Unity, what was handed to Destroy is gone before the frame is drawn.
         internal static IEnumerable<string> Shown()
         {
             var lines = new List<string>();
@@ -46,7 +47,8 @@ namespace UnityEngine
             foreach (var root in Alive<GameObject>(false).Where(g => g.transform._parent is null))
                 foreach (var go in root.Tree(false))
                 {
-                    if (!(go.GetComponentInParent<Canvas>() is { enabled: true })) continue;
+                    if (!(go.GetComponentInParent<Canvas>() is { enabled: true })
+                        || EngineLoop.Doomed.Any(d => d.At <= Time.time && d.Obj is GameObject g && go.transform.IsChildOf(g.transform))) continue;
                     if (go.GetComponent<Button>() is { isActiveAndEnabled: true } b)
                     {
                         lines.Add("[" + LabelOf(b) + "]");

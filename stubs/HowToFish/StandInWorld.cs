@@ -93,6 +93,7 @@ public static class StandInWorld
         {
             ParticleSystem = Child("Smoke", _root.transform, Vector3.zero).AddComponent<ParticleSystem>(),
         };
+        ParticleManager._particles["Smoke"].ParticleSystem.GetComponent<ParticleSystemRenderer>().sharedMaterial = Paint("Smoke", Color.gray);
         Server.Instance.Spawn(managers);
         BuildIslands();
         BuildPlayer();

@@ -296,7 +296,7 @@ namespace DorlaLix.Adapter
             if (item == null) return;
             var tag = WfFishService.Instance?.TagOf(item);
             int worth = item.TotalWorth;
-            bool paid = item.Currency == Currency.Money; // SellItem already banked it
+            bool paid = item.Currency != Currency.Euro; // SellItem already banked it
             if (tag != null && paid) { _t.WfSold++; _t.WfIncome += worth; }
             else if (item.Creature != null && paid) { _t.NativeSold++; _t.NativeIncome += worth; }
             else { _t.OtherSold++; _t.OtherIncome += paid ? worth : 0; }

@@ -16,11 +16,13 @@ var options = new Dictionary<string, string>
     ["--game"] = "DORLALIX_GAME", ["--data"] = "DORLALIX_DATA", ["--save"] = "DORLALIX_SAVE",
     ["--steam-id"] = "DORLALIX_STEAM_ID", ["--steam-name"] = "DORLALIX_STEAM_NAME",
 };
+if (args.Contains("--guest")) Environment.SetEnvironmentVariable("DORLALIX_GUEST", "1");    // a flag: no value
+args = args.Where(a => a != "--guest").ToArray();
 for (int i = 0; i < args.Length; i += 2)
 {
     if (!options.TryGetValue(args[i], out string variable) || i + 1 == args.Length)
     {
-        Console.Error.WriteLine("usage: DorlaLix.Host [--game DIR] [--data DIR] [--save NAME] [--steam-id ID] [--steam-name NAME]");
+        Console.Error.WriteLine("usage: DorlaLix.Host [--game DIR] [--data DIR] [--save NAME] [--steam-id ID] [--steam-name NAME] [--guest]");
         return 2;
     }
     Environment.SetEnvironmentVariable(variable, args[i + 1]);
@@ -43,8 +45,9 @@ string Frames(int n)
     for (int i = 0; i < n; i++)
     {
         EngineLoop.Frame();
-        // Game time runs as fast as it can, but the first-run setup awaits a real process: give it real time.
-        if (UnityEngine.Object.FindFirstObjectByType<FirstRunSetup>()?.Running == true) System.Threading.Thread.Sleep(16);
+        // Game time runs as fast as it can, but the first-run setup awaits a real process, and a Steam lobby another
+        // running copy: give both real time.
+        if (UnityEngine.Object.FindFirstObjectByType<FirstRunSetup>()?.Running == true || ConnectionManager.IsUsingSteam) System.Threading.Thread.Sleep(16);
     }
     return n + " frames";
 }
@@ -75,7 +78,7 @@ Step(() =>
     Chainloader.Start(Setting("DORLALIX_GAME", "game"),
         new[] { "DorlaLix.Runtime.dll", "DorlaLix.Adapter.dll" }.Select(dll => Path.Combine(AppContext.BaseDirectory, dll)));
     EngineLoop.Frame();
-    StandInWorld.StartHosted(Setting("DORLALIX_SAVE", "world"));
+    StandInWorld.StartHosted(Setting("DORLALIX_SAVE", "world"), asHost: Setting("DORLALIX_GUEST", "0") == "0");
     EngineLoop.Frame();
     return null;
 });

@@ -41,6 +41,7 @@ public class Player : NetworkBehaviour
 
     private void Update()
     {
+        if (this != LocalPlayer) return;    // another machine's player: its own game takes its input
         Look();
         if (Input.GetKeyDown(KeyCode.E)) Use();
         if (Input.GetMouseButtonDown(0)) Punch();

@@ -84,6 +84,7 @@ public static class StandInWorld
         GameObject managers = Child("Managers", _root.transform, Vector3.zero);
         managers.AddComponent<NetworkObject>();
         managers.AddComponent<Server>();
+        managers.AddComponent<SteamManager>();
         managers.AddComponent<MoneyManager>();
         managers.AddComponent<OnlineIslandManager>();
         managers.AddComponent<IslandManager>();
@@ -96,10 +97,13 @@ public static class StandInWorld
         ParticleManager._particles["Smoke"].ParticleSystem.GetComponent<ParticleSystemRenderer>().sharedMaterial = Paint("Smoke", Color.gray);
         Server.Instance.Spawn(managers);
         BuildIslands();
-        BuildPlayer();
         var lobby = new CSteamID(LobbyId);
         SteamManager.CurrentLobbyID = SteamMatchmaking.GetNumLobbyMembers(lobby) > 0 ? lobby : CSteamID.Nil;
         ConnectionManager.IsUsingSteam = SteamManager.CurrentLobbyID != CSteamID.Nil;
+        // The host's world holds the lobby's other players too; the local player comes last, as it is the LocalPlayer.
+        for (int i = 0; asHost && i < SteamMatchmaking.GetNumLobbyMembers(lobby); i++)
+            if (SteamMatchmaking.GetLobbyMemberByIndex(lobby, i) != SteamUser.GetSteamID()) BuildGuest(SteamMatchmaking.GetLobbyMemberByIndex(lobby, i).m_SteamID);
+        BuildPlayer();
         if (asHost) SaveManager.LoadServer(saveName);
         else OnlineIslandManager.TpToSpecificIsland(0);
     }
@@ -351,6 +355,16 @@ public static class StandInWorld
         var player = go.AddComponent<Player>();
         player.SteamID = SteamUser.GetSteamID().m_SteamID;
         player.SteamName = SteamFriends.GetPersonaName();
+        Server.Instance.Spawn(go);
+    }
+
+    /// <summary>Another machine's player as the host's game knows it: who it is and what it holds.</summary>
+    private static void BuildGuest(ulong steamId)
+    {
+        GameObject go = Child("Player " + steamId, _root.transform, Vector3.zero);
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<PlayerHolding>()._hand = go.transform;
+        go.AddComponent<Player>().SteamID = steamId;
         Server.Instance.Spawn(go);
     }
 

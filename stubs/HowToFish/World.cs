@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
@@ -155,8 +156,40 @@ public class MoneyManager : NetworkBehaviour
     /// <summary>This game's copy of the money; _money is the server's, synced to everyone.</summary>
     public static int Money { get; private set; }
     public SyncVar<int> _money = new SyncVar<int>(0);
+    /// <summary>The Steam channel the game's own network traffic uses.</summary>
+    private const int GameChannel = 0;
 
     private void Awake() => Instance = this;
+
+    /// <summary>The sync of _money between running copies: the host's game sends it to the lobby's other members each second
+    /// of game time, a guest's game takes it from the lobby owner.</summary>
+    private void Update()
+    {
+        CSteamID lobby = SteamManager.CurrentLobbyID;
+        if (lobby == CSteamID.Nil) return;
+        if (IsServerInitialized)
+        {
+            if (Time.frameCount % 60 != 0) return;
+            GCHandle value = GCHandle.Alloc(BitConverter.GetBytes(_money.Value), GCHandleType.Pinned);
+            for (int i = 0; i < SteamMatchmaking.GetNumLobbyMembers(lobby); i++)
+            {
+                var to = new SteamNetworkingIdentity();
+                to.SetSteamID64(SteamMatchmaking.GetLobbyMemberByIndex(lobby, i).m_SteamID);
+                if (to.GetSteamID64() != SteamUser.GetSteamID().m_SteamID)
+                    SteamNetworkingMessages.SendMessageToUser(ref to, value.AddrOfPinnedObject(), sizeof(int), 8, GameChannel);
+            }
+            value.Free();
+            return;
+        }
+        var messages = new IntPtr[16];
+        for (int i = 0, n = SteamNetworkingMessages.ReceiveMessagesOnChannel(GameChannel, messages, messages.Length); i < n; i++)
+        {
+            SteamNetworkingMessage_t m = SteamNetworkingMessage_t.FromIntPtr(messages[i]);
+            if (m.m_identityPeer.GetSteamID64() == SteamMatchmaking.GetLobbyOwner(lobby).m_SteamID && m.m_cbSize == sizeof(int))
+                Money = _money.Value = Marshal.ReadInt32(m.m_pData);
+            SteamNetworkingMessage_t.Release(messages[i]);
+        }
+    }
 
     public static void AddMoney(int amount, Player player) => Money = Instance._money.Value += amount;
 
@@ -276,10 +309,13 @@ public static class ParticleManager
     }
 }
 
-public static class SteamManager
+public class SteamManager : MonoBehaviour
 {
     /// <summary>The Steam lobby of this game; Nil when playing alone.</summary>
     public static CSteamID CurrentLobbyID { get; internal set; }
+
+    /// <summary>Steam's callbacks run on the game's frames.</summary>
+    private void Update() => SteamAPI.RunCallbacks();
 
     public static bool IsCurrentLobbyMember(CSteamID user)
     {

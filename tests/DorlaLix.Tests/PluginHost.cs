@@ -37,6 +37,7 @@ public sealed class PluginHost : IDisposable
         Directory.CreateDirectory(DataDir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
         EngineLoop.Reset();
+        UnityEngine.Random.InitState(1); // the game's own rolls (catches, weights, drips) come the same each run
     }
 
     public string GameRoot => Path.Combine(_root, "game");

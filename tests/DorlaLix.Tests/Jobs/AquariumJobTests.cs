@@ -247,10 +247,10 @@ public class AquariumJobTests
         host.Console("shop.give charm");
         host.Console("rain.start 30");
         host.Console("wf.nextbite Fish 1");
-        StandInWorld.Bite("Worm");
+        while (StandInWorld.Bite("Worm") is not Creature) { } // a Worm hooks an Old Boot too
         StandInWorld.Land();
         Run(host, "shiny.next");
-        StandInWorld.Bite("Worm");
+        while (StandInWorld.Bite("Worm") is not Creature) { }
         StandInWorld.Land();
         Assert.StartsWith("Shiny ", StandInWorld.Held.GetName());
         StandInWorld.Save();

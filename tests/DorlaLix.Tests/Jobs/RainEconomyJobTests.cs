@@ -22,7 +22,10 @@ public class RainEconomyJobTests
 
     static string BiteAndLand(string bait)
     {
-        string name = StandInWorld.Bite(bait).GetName();
+        Item hooked;
+        do hooked = StandInWorld.Bite(bait);
+        while (hooked is not Creature); // a Worm hooks an Old Boot too
+        string name = hooked.GetName();
         StandInWorld.Land();
         return name;
     }

@@ -108,7 +108,7 @@ public class ShinyShopJobTests
         EngineLoop.Press(KeyCode.Escape);
         Frames(2);
         Assert.Contains("Web Fishing Lure: on  [L]", EngineLoop.Screen());
-        Item wf = StandInWorld.Bite("Worm");
+        Item wf = BiteUntil(i => i is Creature);
         Assert.Matches("^Shiny .*Bluegill$", wf.GetName());
         StandInWorld.Land();
 

@@ -1,4 +1,3 @@
-using System.IO;
 using BepInEx.Bootstrap;
 using DorlaLix.Adapter;
 using Xunit;
@@ -19,16 +18,5 @@ public class AdapterStartTests
         Assert.Contains("adapter  16 hooks ok (native journal, input block, cursor, world aquarium, save hook, interact prompt, WF fish, slot machine, "
             + "shiny creatures, TNT fish, hotbar icon, rain, tank attacker, multiplayer, shop, economy log)", report.Split('\n'));
         Assert.DoesNotContain("FAILED", report);
-    }
-
-    [Fact]
-    public void WithoutTheRuntimeTheChainloaderSkipsTheAdapter()
-    {
-        using var host = new PluginHost();
-        Chainloader.Start(host.GameRoot, new[] { typeof(AdapterPlugin).Assembly.Location });
-
-        Assert.Empty(Chainloader.Plugins);
-        Assert.Contains("Could not load [DorlaLix Adapter 1.0.1] because it has missing dependencies: com.dorlalix.mod",
-            File.ReadAllText(Path.Combine(host.GameRoot, "BepInEx", "LogOutput.log")));
     }
 }

@@ -727,7 +727,7 @@ internal sealed class WfFishService
             if (__state == null && item != null && item.Creature != null && NativeShiny.Instance != null && Instance != null
                 && NativeShiny.Instance.Roll(item, Instance.ShinyChanceFor(owner), "hooked") && owner == Player.LocalPlayer)
             {
-                Game.LocalChat($"<b><color=#fff6a0>A SHINY {item.GetName()} is on the line!</color></b>");
+                Game.LocalChat($"<b><color=#fff6a0>A SHINY {NativeShiny.Plain(item.GetName())} is on the line!</color></b>");
             }
         }
         catch (Exception e) { AdapterPlugin.Log.LogWarning($"shiny roll: {e.Message}"); }

@@ -56,7 +56,7 @@ public class ShinyShopJobTests
         Item hooked = BiteUntil(i => i.Creature != null);
         Assert.StartsWith("Shiny ", hooked.GetName());
         Assert.True(ShinyLook.Is(hooked.gameObject));
-        Assert.Contains("<b><color=#fff6a0>A SHINY ", LastChat);
+        Assert.Contains($"<b><color=#fff6a0>A SHINY {hooked.GetName().Substring(6)} is on the line!", LastChat);
         StandInWorld.Land();
         StandInWorld.Give("Perch");
         Assert.Equal("Shiny Perch is shiny now", host.Console("shiny.held"));

@@ -27,53 +27,45 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         // Frame time, not the wall clock: runs are reproducible however fast the host drives frames.
         public static double realtimeSinceStartupAsDouble { get; private set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
 
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledTime += dt;
             realtimeSinceStartupAsDouble += dt;
-            deltaTime = dt * timeScale;
-            time += deltaTime;
+            deltaTime = dt;
+            time += dt;
         }
 
         internal static void Reset()
         {
             time = deltaTime = unscaledTime = 0f;
-            timeScale = 1f;
             frameCount = 0;
             realtimeSinceStartupAsDouble = 0d;
         }
     }
 
-    /// <summary>Answers only what EngineLoop.Press pressed for the current frame; a pressed key is released (up) the
-    /// frame after.</summary>
+    /// <summary>Answers only what EngineLoop.Press pressed for the current frame; a pressed key is released the frame
+    /// after.</summary>
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
 
         internal static void NextFrame()
         {
-            Up.Clear();
-            Up.UnionWith(Down);
             Down.Clear();
             Down.UnionWith(Pressed);
             Pressed.Clear();
         }
 
-        internal static void Reset() { Pressed.Clear(); Down.Clear(); Up.Clear(); }
+        internal static void Reset() { Pressed.Clear(); Down.Clear(); }
 
         public static bool GetKey(KeyCode key) => Down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     }
 

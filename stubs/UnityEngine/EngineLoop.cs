@@ -12,12 +12,11 @@ namespace UnityEngine
     {
         // Objects handed to Destroy, with the game time at which they go.
         internal static readonly List<(Object Obj, float At)> Doomed = new List<(Object, float)>();
-        internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         private static readonly List<string> ImguiButtons = new List<string>();
         private static string _screen = "";
 
-        /// <summary>One frame: Start once for behaviours that have not started, then Update, coroutines, LateUpdate,
-        /// particles, OnGUI (a KeyDown pass per pressed key, a MouseUp pass when a button was clicked, then Repaint),
+        /// <summary>One frame: Start once for behaviours that have not started, then Update, LateUpdate, particles,
+        /// OnGUI (a KeyDown pass per pressed key, a MouseUp pass when a button was clicked, then Repaint),
         /// and last the objects handed to Destroy end, calling OnDestroy.</summary>
         public static void Frame(float deltaTime = 1f / 60f)
         {
@@ -26,8 +25,6 @@ namespace UnityEngine
             foreach (var b in Behaviours())
                 if (!b._dead && b._on && !b._started) { b._started = true; b.Send(MonoBehaviour.Msg.Start); }
             Run(MonoBehaviour.Msg.Update);
-            foreach (var co in Coroutines.ToArray()) co.Step();
-            Coroutines.RemoveAll(c => c._done);
             Run(MonoBehaviour.Msg.LateUpdate);
             ParticleSystem.Simulate(deltaTime);
 
@@ -73,9 +70,8 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>What the last frame showed, one control per line: IMGUI windows ("== title =="), boxes and labels,
-        /// buttons ("[label]") and text fields ("input: text"), then the active uGUI texts and buttons. Rich-text tags
-        /// are left out.</summary>
+        /// <summary>What the last frame showed, one control per line: IMGUI boxes and labels, buttons ("[label]") and
+        /// text fields ("input: text"), then the active uGUI texts and buttons. Rich-text tags are left out.</summary>
         public static string Screen() => _screen;
 
         /// <summary>Destroys every object (OnDisable/OnDestroy run), clears input, the screen, pending clicks and the
@@ -88,7 +84,6 @@ namespace UnityEngine
                 if (!(o is Transform)) Object.Kill(o);
             Object.Live.Clear();
             Doomed.Clear();
-            Coroutines.Clear();
             ImguiButtons.Clear();
             _screen = "";
             GUI.Reset();

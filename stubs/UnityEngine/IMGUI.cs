@@ -50,8 +50,6 @@ namespace UnityEngine
 
     public static class GUI
     {
-        public delegate void WindowFunction(int id);
-
         // What the current pass of OnGUI calls showed, one entry per control, and the labels of its buttons.
         internal static readonly List<string> Shown = new List<string>();
         internal static readonly List<string> ShownButtons = new List<string>();
@@ -109,13 +107,6 @@ namespace UnityEngine
         // Focus only steers typing, which no host does yet.
         public static void SetNextControlName(string name) { }
         public static void FocusControl(string name) { }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-        {
-            Show("== " + text + " ==");
-            func(id);
-            return clientRect;
-        }
     }
 
     /// <summary>No layout is computed: the groups only bracket controls, which show as with GUI.</summary>
@@ -128,8 +119,5 @@ namespace UnityEngine
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
         public static string TextField(string text, params GUILayoutOption[] options) => GUI.Field(text);
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) =>
-            GUI.Window(id, screenRect, func, text);
     }
 }

@@ -66,9 +66,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, position, rotation);
 
-        public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object => Alive<T>(includeInactive).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => Alive<T>(false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object => Alive<T>(includeInactive).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode = FindObjectsSortMode.None)
             where T : Object => Alive<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
 
@@ -96,7 +94,7 @@ namespace UnityEngine
                     Debug.LogError($"Destroying the transform component is not permitted; destroy the game object '{t.name}' instead.");
                     return;
                 case Component c:
-                    c.Disable(true);
+                    c.Disable();
                     if (c is MonoBehaviour { _awoken: true } mb) mb.Send(MonoBehaviour.Msg.OnDestroy);
                     c._go?._components.Remove(c);
                     break;
@@ -218,8 +216,6 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform._parent is null || transform._parent._go.activeInHierarchy);
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         public void SetActive(bool value)
         {
             if (value == _activeSelf) return;
@@ -234,7 +230,7 @@ namespace UnityEngine
             foreach (var c in go._components.ToArray())
             {
                 if (c._dead || c._go != go) continue;
-                if (on) c.Enable(); else c.Disable(true);
+                if (on) c.Enable(); else c.Disable();
             }
             foreach (var child in go.transform._children.ToArray())
                 if (child._go._activeSelf) Propagate(child._go, on);
@@ -319,10 +315,9 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
 
-        // The component became active and enabled (or was added to an active object) / stopped being so; with
-        // deactivated it was its game object that went inactive.
+        // The component became active and enabled (or was added to an active object) / stopped being so.
         internal virtual void Enable() { }
-        internal virtual void Disable(bool deactivated) { }
+        internal virtual void Disable() { }
     }
 
     public class Behaviour : Component
@@ -337,7 +332,7 @@ namespace UnityEngine
                 if (_enabled == value) return;
                 _enabled = value;
                 if (_go is null || !_go.activeInHierarchy) return;
-                if (value) Enable(); else Disable(false);
+                if (value) Enable(); else Disable();
             }
         }
 
@@ -371,10 +366,7 @@ namespace UnityEngine
         {
             var method = Find(GetType())[(int)m];
             if (method == null) return;
-            try
-            {
-                if (method.Invoke(this, null) is IEnumerator routine) StartCoroutine(routine);
-            }
+            try { method.Invoke(this, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
@@ -389,77 +381,15 @@ namespace UnityEngine
             if (enabled && !_on) { _on = true; Send(Msg.OnEnable); }
         }
 
-        internal override void Disable(bool deactivated)
+        internal override void Disable()
         {
-            if (deactivated) StopAllCoroutines();
             if (_on) { _on = false; Send(Msg.OnDisable); }
-        }
-
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            if (_go is null || !_go.activeInHierarchy)
-            {
-                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
-                return null;
-            }
-            var co = new Coroutine(this, routine);
-            EngineLoop.Coroutines.Add(co);
-            co.Step();
-            return co;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var co in EngineLoop.Coroutines)
-                if (co._owner == this) co._done = true;
         }
     }
 
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
-
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float _seconds;
-
-        public WaitForSeconds(float seconds) { _seconds = seconds; }
-    }
-
-    /// <summary>Runs after Update each frame: a yielded null waits a frame, WaitForSeconds game time, a coroutine or
-    /// an enumerator until it ends.</summary>
-    public sealed class Coroutine : YieldInstruction
-    {
-        internal readonly MonoBehaviour _owner;
-        private readonly IEnumerator _routine;
-        private float _resumeAt;
-        private int _steppedFrame = -1;
-        private Coroutine _waitFor;
-        internal bool _done;
-
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _routine = routine; }
-
-        internal void Step()
-        {
-            if (_done || _steppedFrame == Time.frameCount || _waitFor is { _done: false } || Time.time < _resumeAt) return;
-            _steppedFrame = Time.frameCount;
-            _waitFor = null;
-            _resumeAt = 0f;
-            try
-            {
-                if (!_routine.MoveNext()) { _done = true; return; }
-            }
-            catch (Exception e) { _done = true; Debug.LogException(e); return; }
-            switch (_routine.Current)
-            {
-                case WaitForSeconds w: _resumeAt = Time.time + w._seconds; break;
-                case Coroutine c: _waitFor = c; break;
-                case IEnumerator e: _waitFor = _owner.StartCoroutine(e); break;
-            }
-        }
     }
 
     public static class Resources

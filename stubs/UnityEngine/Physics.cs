@@ -144,18 +144,17 @@ namespace UnityEngine
 
     public class Rigidbody : Component { }
 
-    /// <summary>Queries see the enabled colliders of active objects on the layers of the mask; triggers as asked.</summary>
+    /// <summary>Queries see the enabled colliders of active objects on the layers of the mask; triggers unless Ignore is
+    /// asked (UseGlobal hits them, as Unity does by default).</summary>
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = ~(1 << IgnoreRaycastLayer);
         public const int AllLayers = -1;
 
-        public static bool queriesHitTriggers { get; set; } = true;
-
         private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q) =>
             Object.Alive<Collider>(false).Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
-                && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers));
+                && (!c.isTrigger || q != QueryTriggerInteraction.Ignore));
 
         /// <summary>The nearest hit within maxDistance; a ray starting inside a collider does not hit it.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,

@@ -1,12 +1,11 @@
 // Stands in for part of Unity's UnityEngine assembly: Transform and RectTransform, the hierarchy and its maths.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] internal Transform _parent;
         [NonSerialized] internal readonly List<Transform> _children = new List<Transform>();
@@ -56,7 +55,6 @@ namespace UnityEngine
         public int childCount => _children.Count;
 
         public Transform GetChild(int index) => _children[index];
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
         /// <summary>A child by name, or by a path of names separated by '/'.</summary>
         public Transform Find(string n)

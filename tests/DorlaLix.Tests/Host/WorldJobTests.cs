@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using DorlaLix.Adapter;
 using UnityEngine;
@@ -6,21 +5,10 @@ using Xunit;
 
 namespace DorlaLix.Tests.Host;
 
-/// <summary>Jobs 1, 2, 4 and 34 as a player meets them: both plugins loaded by the chainloader into a hosted world.</summary>
+/// <summary>Jobs 2 and 34 as a player meets them (job 1 is AdapterStartTests, job 4 ConsoleTests): both plugins loaded by the chainloader into a hosted world.</summary>
 [Collection(PluginHostCollection.Name)]
 public class WorldJobTests
 {
-    [Fact]
-    public void TheLogHoldsTheStartupReportThenTheAdapterSummary()
-    {
-        using var host = new PluginHost();
-        host.StartWorld();
-
-        string log = File.ReadAllText(Path.Combine(host.GameRoot, "BepInEx", "LogOutput.log"));
-        int report = log.IndexOf("[Info   :  DorlaLix] DorlaLix 1.0.0 startup report:\n  config   ", StringComparison.Ordinal);
-        Assert.True(report >= 0 && log.IndexOf("[Info   :DorlaLix Adapter] adapter: 16 hooks ok (", StringComparison.Ordinal) > report, log);
-    }
-
     [Fact]
     public void AKeyEditedInTheFileTheFirstStartWroteIsUsedAfterARestart()
     {
@@ -39,18 +27,6 @@ public class WorldJobTests
         EngineLoop.Frame();
         EngineLoop.Frame();
         Assert.Contains("Placing the aquarium", EngineLoop.Screen());
-    }
-
-    [Fact]
-    public void TheAdaptersCommandsJoinTheConsoleAndItsCheatsAreGated()
-    {
-        using var host = new PluginHost();
-        host.StartWorld();
-
-        string help = host.Console("help");
-        Assert.Contains("tank.status ", help);
-        Assert.DoesNotContain("tank.fill", help);
-        Assert.StartsWith("that's a cheat/test command: set [Debug] Commands = true", host.Console("tank.fill"));
     }
 
     [Fact]

@@ -70,6 +70,20 @@ public sealed class PluginHost : IDisposable
         JsonFile.WriteAtomic(Path.Combine(CacheDir, "fishdefs.wf.json"), new WfCatalog { SteamBuildId = "4242", Fish = fish.ToList() });
     }
 
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) EngineLoop.Frame();
+    }
+
+    /// <summary>Bites until a creature is hooked: a Worm hooks an Old Boot too, and a forced bite waits for a fish body.</summary>
+    public static Creature Hook(string bait = "Worm")
+    {
+        Item hooked;
+        do hooked = StandInWorld.Bite(bait);
+        while (hooked is not Creature);
+        return (Creature)hooked;
+    }
+
     /// <summary>The chainloader loads the Runtime's build (the one these tests reference) and the first frame runs.</summary>
     public void Start()
     {

@@ -5,6 +5,7 @@ using DorlaLix.Runtime;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static DorlaLix.Tests.PluginHost;
 using Object = UnityEngine.Object;
 
 namespace DorlaLix.Tests.Jobs;
@@ -24,11 +25,6 @@ public class AquariumJobTests
     }
 
     static string Screen => EngineLoop.Screen();
-
-    static void Frames(int n)
-    {
-        for (int i = 0; i < n; i++) EngineLoop.Frame();
-    }
 
     /// <summary>A console line, then the console closes again so the game takes input.</summary>
     static string Run(PluginHost host, string line)
@@ -247,10 +243,10 @@ public class AquariumJobTests
         host.Console("shop.give charm");
         host.Console("rain.start 30");
         host.Console("wf.nextbite Fish 1");
-        while (StandInWorld.Bite("Worm") is not Creature) { } // a Worm hooks an Old Boot too
+        Hook();
         StandInWorld.Land();
         Run(host, "shiny.next");
-        while (StandInWorld.Bite("Worm") is not Creature) { }
+        Hook();
         StandInWorld.Land();
         Assert.StartsWith("Shiny ", StandInWorld.Held.GetName());
         StandInWorld.Save();

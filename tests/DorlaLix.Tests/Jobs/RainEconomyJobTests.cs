@@ -6,6 +6,7 @@ using DorlaLix.Runtime;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static DorlaLix.Tests.PluginHost;
 
 namespace DorlaLix.Tests.Jobs;
 
@@ -22,10 +23,7 @@ public class RainEconomyJobTests
 
     static string BiteAndLand(string bait)
     {
-        Item hooked;
-        do hooked = StandInWorld.Bite(bait);
-        while (hooked is not Creature); // a Worm hooks an Old Boot too
-        string name = hooked.GetName();
+        string name = Hook(bait).GetName();
         StandInWorld.Land();
         return name;
     }

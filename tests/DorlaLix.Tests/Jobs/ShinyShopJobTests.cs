@@ -2,6 +2,7 @@ using System.Linq;
 using DorlaLix.Runtime;
 using UnityEngine;
 using Xunit;
+using static DorlaLix.Tests.PluginHost;
 
 namespace DorlaLix.Tests.Jobs;
 
@@ -33,27 +34,13 @@ public class ShinyShopJobTests
         EngineLoop.Frame();
     }
 
-    /// <summary>Worm bites until one hooks what the test needs (a Worm hooks an Old Boot too).</summary>
-    static Item BiteUntil(System.Func<Item, bool> wanted)
-    {
-        Item item;
-        do item = StandInWorld.Bite("Worm");
-        while (!wanted(item));
-        return item;
-    }
-
-    static void Frames(int n)
-    {
-        for (int i = 0; i < n; i++) EngineLoop.Frame();
-    }
-
     [Fact]
     public void ANativeBiteAndTheHeldCreatureTurnShinyAndComeBackShinyFromTheSave()
     {
         using var host = Start();
         Assert.Equal("hold a How to Fish creature first", host.Console("shiny.held"));
         Assert.Equal("the next How to Fish bite, TNT fish or boss will be shiny", host.Console("shiny.next"));
-        Item hooked = BiteUntil(i => i.Creature != null);
+        Item hooked = Hook();
         Assert.StartsWith("Shiny ", hooked.GetName());
         Assert.True(ShinyLook.Is(hooked.gameObject));
         Assert.Contains($"<b><color=#fff6a0>A SHINY {hooked.GetName().Substring(6)} is on the line!", LastChat);
@@ -66,7 +53,7 @@ public class ShinyShopJobTests
         Assert.Equal(2, Object.FindObjectsByType<Creature>(FindObjectsInactive.Include).Count(c => c.GetName().StartsWith("Shiny ")));
 
         host.Console("wf.nextbite any");
-        BiteUntil(i => i.GetName().EndsWith("Bluegill"));
+        while (!Hook().GetName().EndsWith("Bluegill")) { }
         StandInWorld.Land();
         Assert.Equal("that's a WEBFISHING fish (use wf.nextbite <name> shiny)", host.Console("shiny.held"));
         Rejoin(asHost: false);
@@ -108,7 +95,7 @@ public class ShinyShopJobTests
         EngineLoop.Press(KeyCode.Escape);
         Frames(2);
         Assert.Contains("Web Fishing Lure: on  [L]", EngineLoop.Screen());
-        Item wf = BiteUntil(i => i is Creature);
+        Item wf = Hook();
         Assert.Matches("^Shiny .*Bluegill$", wf.GetName());
         StandInWorld.Land();
 
@@ -117,7 +104,7 @@ public class ShinyShopJobTests
         Assert.EndsWith("Web Fishing Lure <b>off</b>.", LastChat);
         Assert.DoesNotContain("Web Fishing Lure: on", EngineLoop.Screen());
         Assert.Contains("Shiny Charm: on  [Ctrl+L]", EngineLoop.Screen());
-        Assert.Matches("^Shiny (Perch|Carp|Trout|Crayfish)$", BiteUntil(i => i.Creature != null).GetName());
+        Assert.Matches("^Shiny (Perch|Carp|Trout|Crayfish)$", Hook().GetName());
         StandInWorld.Land();
 
         EngineLoop.Press(KeyCode.L, ctrl: true);

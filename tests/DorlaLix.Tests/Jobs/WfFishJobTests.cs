@@ -5,6 +5,7 @@ using DorlaLix.Runtime;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static DorlaLix.Tests.PluginHost;
 
 namespace DorlaLix.Tests.Jobs;
 
@@ -24,15 +25,6 @@ public class WfFishJobTests
         host.Config(Plugin.Guid, cfg);
         host.StartWorld();
         return host;
-    }
-
-    /// <summary>Bites on Worm until a creature is hooked: a forced bite waits for a fish body, and an old boot may come first.</summary>
-    static Creature Hook()
-    {
-        Item hooked;
-        do hooked = StandInWorld.Bite("Worm");
-        while (hooked is not Creature);
-        return (Creature)hooked;
     }
 
     /// <summary>The next fish hooked is that WEBFISHING fish; it is landed into the hand.</summary>

@@ -13,17 +13,23 @@ namespace DorlaLix.Runtime
         public void Init(TankView tank)
         {
             _tank = tank;
-            var sprite = GetComponent<SpriteFish>();
+            BellyUp(this);
+        }
+
+        /// <summary>Belly up and darkened; also a defeated TankThreat.</summary>
+        internal static void BellyUp(Component fish)
+        {
+            var sprite = fish.GetComponent<SpriteFish>();
             if (sprite == null)
             {
                 // A 3D model faces its travel: roll it over.
-                transform.Rotate(0f, 0f, 180f);
+                fish.transform.Rotate(0f, 0f, 180f);
                 return;
             }
             // A sprite's rotation is its billboard, so it is flipped by its scale.
-            Vector3 s = transform.localScale;
+            Vector3 s = fish.transform.localScale;
             s.y = -Mathf.Abs(s.y);
-            transform.localScale = s;
+            fish.transform.localScale = s;
             sprite.Blend(Color.black, 0.5f);
         }
 

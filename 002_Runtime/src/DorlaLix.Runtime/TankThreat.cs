@@ -34,13 +34,7 @@ namespace DorlaLix.Runtime
             Leaving = true;
             _defeated = defeated;
             _gone = Time.time + LeaveSeconds;
-            if (defeated)
-            {
-                Vector3 s = transform.localScale;
-                s.y = -Mathf.Abs(s.y);
-                transform.localScale = s;
-                GetComponent<SpriteFish>()?.Blend(Color.black, 0.5f);
-            }
+            if (defeated) DeadFloat.BellyUp(this);
         }
 
         // A point at mid-water height on the ellipse around the tank that passes Gap off the

@@ -35,6 +35,9 @@ Directory.CreateDirectory(data);
 Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
 
 string Describe(Item item) => item == null ? "nothing" : $"{item.GetName()}{(item.Creature?.IsDrip == true ? " (drip)" : "")}, worth {item.TotalWorth}";
+// What a hotbar slot shows: the texture on its material (a WEBFISHING fish's sprite frame), else the stock material.
+string Shows(InventorySlot slot) => slot.Item == null ? "nothing"
+    : slot.GetComponent<Renderer>().sharedMaterial is var m && m.GetTexture("_BaseMap") is Texture t ? "sprite " + t.name : $"the stock material '{m.name}'";
 object Done(Action action)
 {
     action();
@@ -100,7 +103,8 @@ var actions = new Dictionary<string, Func<string, object>>
     ["tnt"] = _ => "the blast brought up: " + string.Join("; ", StandInWorld.Tnt().Select(Describe)),
     ["boss"] = _ => "boss fight: " + Describe(StandInWorld.BossFight()),
     ["slot"] = _ => StandInWorld.SlotMachine() ? "the slot machine took it" : "the slot machine didn't take it",
-    ["hotbar"] = n => Done(() => StandInWorld.Hotbar(int.Parse(n))) ?? "holding " + Describe(StandInWorld.Held),
+    ["hotbar"] = n => Done(() => StandInWorld.Hotbar(int.Parse(n)))
+        ?? $"holding {Describe(StandInWorld.Held)}; slot {n} shows {Shows(StandInWorld.Me.Holding.Slots[int.Parse(n)])}",
     ["save"] = _ => Done(StandInWorld.Save),
     ["tp"] = n => Done(() => StandInWorld.Teleport(int.Parse(n))),
     ["leave"] = _ => Done(StandInWorld.Leave),
@@ -109,7 +113,8 @@ var actions = new Dictionary<string, Func<string, object>>
     ["screen"] = _ => EngineLoop.Screen(),
 };
 
-// A line starting with '/' is a host action; any other line is typed into the mod's F8 console, opened first if closed.
+// A line starting with '/' is a host action; any other line is typed into the mod's F8 console, opened first if closed,
+// a character a frame, and Enter in the frame after.
 string line;
 while ((line = Console.ReadLine()?.Trim()) != null && line != "/quit")
 {
@@ -121,14 +126,19 @@ while ((line = Console.ReadLine()?.Trim()) != null && line != "/quit")
         object result = null;
         if (words == null)
         {
+            // The console ignores its key within 5 frames of the last toggle (key repeat): press it until it opens.
             DebugConsole console = ((Plugin)Chainloader.Plugins[Plugin.Guid]).Console;
-            if (!console.Open)
+            while (!console.Open)
             {
                 EngineLoop.Press(console.ToggleKey);
                 EngineLoop.Frame();
             }
-            Frames(line.Length);    // typed a character a frame, so F8 after it is not taken for key repeat
-            console.Execute(line);
+            foreach (char c in line)
+            {
+                EngineLoop.Type(c.ToString());
+                EngineLoop.Frame();
+            }
+            EngineLoop.Press(KeyCode.Return);
         }
         else if (actions.TryGetValue(words[0], out var action)) result = action(words.Length > 1 ? words[1] : "");
         else return "unknown action; the actions are /" + string.Join(", /", actions.Keys) + ", /quit";

@@ -16,8 +16,8 @@ namespace UnityEngine
         private static string _screen = "";
 
         /// <summary>One frame: Start once for behaviours that have not started, then Update, LateUpdate, particles,
-        /// OnGUI (a KeyDown pass per pressed key, a MouseUp pass when a button was clicked, then Repaint),
-        /// and last the objects handed to Destroy end, calling OnDestroy.</summary>
+        /// OnGUI (a KeyDown pass per pressed key, a MouseUp pass when a button was clicked, then Repaint; text typed for
+        /// this frame goes into the first text field drawn), and last the objects handed to Destroy end, calling OnDestroy.</summary>
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.Advance(deltaTime);
@@ -31,6 +31,7 @@ namespace UnityEngine
             foreach (var key in Input.Down.Where(k => k < KeyCode.Mouse0).ToArray()) Gui(EventType.KeyDown, key);
             if (GUI.Clicked != null) { Gui(EventType.MouseUp, KeyCode.None); GUI.Clicked = null; }
             Gui(EventType.Repaint, KeyCode.None);
+            GUI.Typed = "";
             ImguiButtons.Clear();
             ImguiButtons.AddRange(GUI.ShownButtons);
             _screen = string.Join("\n", GUI.Shown.Concat(Canvas.Shown()).Select(Plain));
@@ -53,6 +54,9 @@ namespace UnityEngine
             if (ctrl) Input.Pressed.Add(KeyCode.LeftControl);
             if (shift) Input.Pressed.Add(KeyCode.LeftShift);
         }
+
+        /// <summary>Types the text in the next frame, into the text field that frame's OnGUI draws first (lost when none is).</summary>
+        public static void Type(string text) => GUI.Typed += text;
 
         /// <summary>An active uGUI button whose text reads the label runs its onClick now; else an IMGUI button with that
         /// label in the last frame returns true in the next frame's OnGUI. False when no such button shows.</summary>

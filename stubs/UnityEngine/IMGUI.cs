@@ -1,6 +1,6 @@
 // Stands in for part of Unity's UnityEngine assembly: the immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, Event).
-// Nothing is drawn or laid out: each control notes its text, which EngineLoop.Screen prints, and a button
-// returns true in the frame after EngineLoop.Click named it.
+// Nothing is drawn or laid out: each control notes its text, which EngineLoop.Screen prints, a button
+// returns true in the frame after EngineLoop.Click named it, and a text field takes what EngineLoop.Type typed.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -55,6 +55,8 @@ namespace UnityEngine
         internal static readonly List<string> ShownButtons = new List<string>();
         // The label EngineLoop.Click named, pressed in the next frame's OnGUI.
         internal static string Clicked;
+        // What EngineLoop.Type typed for this frame, not yet taken by a text field.
+        internal static string Typed = "";
         private static GUISkin _skin;
 
         public static Color color { get; set; } = Color.white;
@@ -71,6 +73,7 @@ namespace UnityEngine
         {
             BeginPass();
             Clicked = null;
+            Typed = "";
         }
 
         internal static void Show(string text)
@@ -91,6 +94,8 @@ namespace UnityEngine
 
         internal static string Field(string text)
         {
+            text += Typed;
+            Typed = "";
             Shown.Add("input: " + text);
             return text;
         }
@@ -104,7 +109,7 @@ namespace UnityEngine
         // A picture has no text to show.
         public static void DrawTexture(Rect position, Texture image) { }
 
-        // Focus only steers typing, which no host does yet.
+        // Focus only steers typing, which goes to the first text field drawn.
         public static void SetNextControlName(string name) { }
         public static void FocusControl(string name) { }
     }

@@ -36,7 +36,7 @@ internal sealed class ThreatController
         }
         if (_body == null || _body.IsDestroying)
         {
-            _body = null;
+            if (_body != null) { Remove(); }   // gone under us: its fade timer goes with it
             if (Time.time >= _respawnAt)
             {
                 _respawnAt = Time.time + 3f;
@@ -97,5 +97,6 @@ internal sealed class ThreatController
         _body = null;
         _removeAt = -1f;
         _lastHp = int.MinValue;
+        _respawnAt = Time.time + 3f;   // the next one a few seconds after this body is gone
     }
 }

@@ -235,6 +235,28 @@ public class AquariumJobTests
     }
 
     [Fact]
+    public void TheNextMonsterComesAFewSecondsAfterTheBeatenOnesBodyIsGone()
+    {
+        using PluginHost host = World();
+        Place();
+        Run(host, "tank.fill");
+        Run(host, "tank.attack");
+        Frames(240);                                 // it has lived 4 s
+        for (int i = 0; i < 20 && Screen.Contains("ATTACK!"); i++)
+        {
+            Assert.True(StandInWorld.Punch("CREATURE"));
+            EngineLoop.Frame();
+        }
+        Frames(100);                                 // the corpse is removed 1.5 s after it died
+        bool Monster() => Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude).Any(c => c.GetName() == "CREATURE");
+        Assert.False(Monster());
+        Run(host, "tank.attack");
+        Assert.False(Monster());
+        Frames(180);
+        Assert.True(Monster());
+    }
+
+    [Fact]
     public void TheWorldFileKeepsTheTankAndTheWorldsPartsAndAnUnreadableOneMakesItReadOnly()
     {
         using PluginHost host = World();

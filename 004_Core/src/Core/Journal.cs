@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json;
 using DorlaLix.Data;
 
@@ -60,7 +61,7 @@ namespace DorlaLix.Core
             if (isNew)
             {
                 entry.Caught = true;
-                entry.FirstCatchUtc = utc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                entry.FirstCatchUtc = utc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
                 entry.FirstCatcherId = e.HookerId;
                 entry.FirstCatcherName = e.HookerName;
                 entry.FirstIsland = e.Island;

@@ -118,7 +118,7 @@ namespace DorlaLix.Core
         /// </summary>
         public static void MakeKeyUnique(WfItemTag tag, List<WfItemTag> tags)
         {
-            while (tag.WeightMultiplier == 1f || tags.Any(t => t != tag && t.Matches(tag.ItemId, tag.WeightMultiplier)))
+            while (WfItemTag.SameWeight(tag.WeightMultiplier, 1f) || tags.Any(t => t != tag && t.Matches(tag.ItemId, tag.WeightMultiplier)))
                 tag.WeightMultiplier += 5e-5f * Math.Max(1f, tag.WeightMultiplier);
         }
 

@@ -538,7 +538,10 @@ namespace DorlaLix.Core
             if (s.Schema < 1 || s.Schema > AquariumState.CurrentSchema) { why = $"schema {s.Schema}"; return false; }
             if (s.Fish == null) { why = "no fish list"; return false; }
             if (s.Fish.Any(f => f == null || string.IsNullOrEmpty(f.SpeciesId))) { why = "fish without a species"; return false; }
-            if (s.TrayCoins < 0 || double.IsNaN(s.TrayCoins)) { why = "bad tray"; return false; }
+            if (s.TrayCoins < 0 || !double.IsFinite(s.TrayCoins)) { why = "bad tray"; return false; }
+            foreach (var f in s.Fish)
+                if (new[] { f.WeightKg, f.Cookness, f.BetMultiplier, f.KillScore, f.Hunger, f.Health, f.StarvedDays }.Any(v => !float.IsFinite(v)))
+                { why = "bad fish numbers"; return false; }
             if (s.Fish.Select(f => f.Uid).Distinct().Count() != s.Fish.Count) { why = "duplicate fish uid"; return false; }
             if (s.Fish.Any(f => f.Uid >= s.NextUid)) { why = "uid counter behind fish"; return false; }
             if (s.Placement != null)

@@ -92,9 +92,10 @@ namespace DorlaLix.Core
                     if (!_ports.TakeHeldFish(sender, held)) return Fail("fish is gone");
                     long uid;
                     string depositErr;
-                    Tank.TryDeposit(held.SpeciesId, held.WeightKg, held.Quality, sender, name,
+                    if (!Tank.TryDeposit(held.SpeciesId, held.WeightKg, held.Quality, sender, name,
                         value, out uid, out depositErr, held.Drip, held.Shiny, held.Cookness,
-                        held.BetMultiplier, held.KillScore);
+                        held.BetMultiplier, held.KillScore))
+                        return Fail(depositErr);
                     return new AqResult { Ok = true, Amount = uid };
 
                 case AqRequestKind.Feed:

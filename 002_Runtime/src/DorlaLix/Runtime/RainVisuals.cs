@@ -163,7 +163,13 @@ namespace DorlaLix.Runtime
             _skyBase = null;
         }
 
-        private void OnDestroy() => RestoreSky();
+        private void OnDestroy()
+        {
+            if (_managing) ApplyEnvironment(0f);
+            RestoreSky();
+            if (_streaksGo != null) { Destroy(_streaksGo); Destroy(_mesh); Destroy(_streakMat); }
+            if (_clouds != null) Destroy(_clouds.gameObject);
+        }
 
         // ========================= streaks =========================
 

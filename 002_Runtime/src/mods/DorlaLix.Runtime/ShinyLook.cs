@@ -93,8 +93,7 @@ namespace DorlaLix.Runtime
             {
                 if (r == null) continue;
                 if (live < 0 && r.enabled && r.gameObject.activeInHierarchy) live = r.gameObject.layer;
-                var m = r.sharedMaterial;
-                if (m != null && !IsOurs(m)) Swap(r);
+                if (r.sharedMaterials.Any(m => m != null && !IsOurs(m))) Swap(r);
             }
             // The sparkle must track the fish's render layer so the particles render
             // together with the fish.

@@ -400,15 +400,15 @@ namespace DorlaLix.Runtime
 
                 Vector3 centre = camera.transform.position + camera.transform.forward * 8f;
                 Vector3 right = Vector3.Cross(Vector3.up, camera.transform.forward).normalized;
-                int count = 0;
+                int count = 0, spawned = 0;
                 foreach (FishDef def in Cache.Defs)
                 {
                     Vector3 position = centre + right * (count % 10 - 4.5f) * 1.6f + Vector3.up * (count / 10) * 1.6f;
                     SpriteFish fish = SpriteFish.Create(Cache, def, Quality.Normal, position, 1.3f * _spriteScale.Value, false);
-                    if (fish != null) _spawned.Add(fish);
+                    if (fish != null) { _spawned.Add(fish); spawned++; }
                     count++;
                 }
-                return string.Format("spawned {0} fish", count);
+                return string.Format("spawned {0} fish", spawned);
             });
 
             Console.Register("wf.clear", "DEBUG: remove spawned sprites", _ =>

@@ -53,6 +53,7 @@ namespace DorlaLix.Runtime
             foreach (var pair in look._originals)
                 if (pair.Key != null) pair.Key.sharedMaterials = pair.Value;
             if (look._sparkle != null) Object.Destroy(look._sparkle.gameObject);
+            look.enabled = false;   // its re-check this frame would swap the negatives back in
             Object.Destroy(look);
         }
 

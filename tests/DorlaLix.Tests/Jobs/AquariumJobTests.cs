@@ -74,6 +74,18 @@ public class AquariumJobTests
         Key(KeyCode.Escape);
     }
 
+    static bool Monster() => Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude).Any(c => c.GetName() == "CREATURE");
+
+    /// <summary>Punches the tank's attacker until the attack is over.</summary>
+    static void BeatOffTheMonster()
+    {
+        for (int i = 0; i < 20 && Screen.Contains("ATTACK!"); i++)
+        {
+            Assert.True(StandInWorld.Punch("CREATURE"));
+            EngineLoop.Frame();
+        }
+    }
+
     static string Button(string start) => Screen.Split('\n').FirstOrDefault(l => l.StartsWith("[" + start))?.Trim('[', ']');
 
     [Fact]
@@ -208,16 +220,12 @@ public class AquariumJobTests
         Assert.Contains("\nattack started", Run(host, "tank.attack"));
         Assert.Contains("ATTACK! Defend the tank: 0:01", Screen);
         Assert.Equal("fight it: punch or shoot the CREATURE next to the tank (tank.status shows its HP)", Run(host, "tank.defend"));
-        for (int i = 0; i < 20 && Screen.Contains("ATTACK!"); i++)
-        {
-            Assert.True(StandInWorld.Punch("CREATURE"));
-            EngineLoop.Frame();
-        }
+        BeatOffTheMonster();
         host.Console("tank.status");
         Assert.Contains("[aquarium] AttackEnded   (defeated)\n", Screen);
         Key(KeyCode.Escape);
         Frames(120);
-        Assert.DoesNotContain(Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude), c => c.GetName() == "CREATURE");
+        Assert.False(Monster());
 
         Frames(400);                                 // the next attack 2 days on, then half a day to wait it out
         host.Console("tank.status");
@@ -242,13 +250,8 @@ public class AquariumJobTests
         Run(host, "tank.fill");
         Run(host, "tank.attack");
         Frames(240);                                 // it has lived 4 s
-        for (int i = 0; i < 20 && Screen.Contains("ATTACK!"); i++)
-        {
-            Assert.True(StandInWorld.Punch("CREATURE"));
-            EngineLoop.Frame();
-        }
+        BeatOffTheMonster();
         Frames(100);                                 // the corpse is removed 1.5 s after it died
-        bool Monster() => Object.FindObjectsByType<Creature>(FindObjectsInactive.Exclude).Any(c => c.GetName() == "CREATURE");
         Assert.False(Monster());
         Run(host, "tank.attack");
         Assert.False(Monster());

@@ -200,10 +200,10 @@ namespace DorlaLix.Core
 
         public AqFish Remove(long uid)
         {
-            var fish = State.Fish.FindIndex(f => f.Uid == uid);
-            if (fish < 0) return null;
-            var removed = State.Fish[fish];
-            State.Fish.RemoveAt(fish);
+            var index = State.Fish.FindIndex(f => f.Uid == uid);
+            if (index < 0) return null;
+            var removed = State.Fish[index];
+            State.Fish.RemoveAt(index);
             State.Seq++;
             return removed;
         }
@@ -255,7 +255,7 @@ namespace DorlaLix.Core
             State.Placement = new TankPlacement
             {
                 Placed = true, Island = island, X = x, Y = y, Z = z,
-                RotY = (float)(((rotY % 360f) + 360f) % 360f),
+                RotY = ((rotY % 360f) + 360f) % 360f,
             };
             if (!wasPlaced) State.NextAttackInDays = Math.Max(State.NextAttackInDays, Config.AttackGraceDays);
             State.Seq++;

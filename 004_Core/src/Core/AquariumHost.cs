@@ -90,10 +90,8 @@ namespace DorlaLix.Core
                     if (value < 0) return Fail("bad fish");
                     string name = _ports.NameOf(sender);
                     if (!_ports.TakeHeldFish(sender, held)) return Fail("fish is gone");
-                    long uid;
-                    string depositErr;
                     if (!Tank.TryDeposit(held.SpeciesId, held.WeightKg, held.Quality, sender, name,
-                        value, out uid, out depositErr, held.Drip, held.Shiny, held.Cookness,
+                        value, out long uid, out string depositErr, held.Drip, held.Shiny, held.Cookness,
                         held.BetMultiplier, held.KillScore))
                         return Fail(depositErr);
                     return new AqResult { Ok = true, Amount = uid };

@@ -55,15 +55,15 @@ namespace DorlaLix.Core
             var byUid = mirror.Fish.ToDictionary(f => f.Uid, Clone);
             foreach (var uid in d.Removed) byUid.Remove(uid);
             foreach (var f in d.Upserts) byUid[f.Uid] = Clone(f);
-            var n = Clone(d.Scalars);
+            var next = Clone(d.Scalars);
             // Keep the order the mirror already had and put newcomers last. Ordering
             // by uid would repaint every overlapping fish whenever a newcomer takes a
             // smaller uid (for instance after a host restart that has to be told about
             // the persisted fish), and which fish overlap is not constant.
             var order = mirror.Fish.Select(f => f.Uid).Where(byUid.ContainsKey).ToList();
             order.AddRange(byUid.Keys.Where(u => !order.Contains(u)).OrderBy(u => u));
-            n.Fish = order.Select(u => byUid[u]).ToList();
-            return HashOf(n) == d.Hash ? n : null;
+            next.Fish = order.Select(u => byUid[u]).ToList();
+            return HashOf(next) == d.Hash ? next : null;
         }
 
         private static AqFish Clone(AqFish f) => Hashing.Clone(f);

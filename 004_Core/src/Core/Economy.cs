@@ -33,8 +33,8 @@ namespace DorlaLix.Core
             EconomyConfig eco)
         {
             var raw = BaseValue(def, lure, weightKg) * eco.QualityMultiplier[(int)q];
-            int foe  = (int)Math.Ceiling(Math.Max(0f, raw));
-            return Math.Max(1, Math.Min(foe, lure.MaxRegularWorth));
+            int worth = (int)Math.Ceiling(Math.Max(0f, raw));
+            return Math.Max(1, Math.Min(worth, lure.MaxRegularWorth));
         }
 
         /// <summary>The shared base, without the lure's cap or the quality multiplier.</summary>

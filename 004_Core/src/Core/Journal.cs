@@ -27,7 +27,7 @@ namespace DorlaLix.Core
 
     public sealed class Journal
     {
-        public int Schema = 1;
+        public int Schema = CurrentSchema;
         public const int CurrentSchema = 1;
         /// <summary>Only the owner's own catches.</summary>
         public const string ScopePlayer = "player";

@@ -254,7 +254,7 @@ namespace DorlaLix.Core
         public static string Clean(string s, int max)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            var sb = new System.Text.StringBuilder(Math.Min(s.Length, max));
+            var sb = new StringBuilder(Math.Min(s.Length, max));
             foreach (char c in s)
             {
                 if (sb.Length >= max) { sb.Append("..."); break; }

@@ -78,22 +78,22 @@ public static class FishMapper
     public static List<FishDef> MapAll(WfCatalog catalog, MappingConfig cfg)
     {
         var defs = catalog.Fish.Select(f => Map(f, cfg)).ToList();
-        var totalBefore = defs.Sum(d => d.Htf.SpawnWeight);
-        if (totalBefore <= 0)
+        var totalSpawnWeight = defs.Sum(d => d.Htf.SpawnWeight);
+        if (totalSpawnWeight <= 0)
         {
             return defs;     // nothing eligible
         }
 
         double alpha = cfg.ValueSpreadExponent;
-        double geomWorth = defs.Sum(d => d.Htf.SpawnWeight
-            * Math.Pow(Math.Max(0.01, d.Htf.WfWorth), alpha)) / totalBefore;
+        double meanScaledWorth = defs.Sum(d => d.Htf.SpawnWeight
+            * Math.Pow(Math.Max(0.01, d.Htf.WfWorth), alpha)) / totalSpawnWeight;
         double meanHp = defs.Sum(d => d.Htf.SpawnWeight
-            * Math.Max(0.1, d.Wf.CatchDifficulty)) / totalBefore;
+            * Math.Max(0.1, d.Wf.CatchDifficulty)) / totalSpawnWeight;
 
         foreach (var d in defs)
         {
             d.Htf.RelativeWorth = Clamp(
-                (float)(Math.Pow(Math.Max(0.01, d.Htf.WfWorth), alpha) / geomWorth),
+                (float)(Math.Pow(Math.Max(0.01, d.Htf.WfWorth), alpha) / meanScaledWorth),
                 cfg.RelativeWorthMin, cfg.RelativeWorthMax);
             d.Htf.RelativeHp = Clamp(
                 (float)(Math.Max(0.1, d.Wf.CatchDifficulty) / meanHp),
@@ -214,10 +214,10 @@ public static class FishMapper
             return weights;
         }
 
-        double ns = lure.NativeWeightTotal * share / (1f - share);
+        double injectedTotal = lure.NativeWeightTotal * share / (1f - share);
         foreach (var d in wf)
         {
-            weights[d.Id] = (float)(ns * d.Htf.SpawnWeight / wfTotal);
+            weights[d.Id] = (float)(injectedTotal * d.Htf.SpawnWeight / wfTotal);
         }
         return weights;
     }
@@ -249,11 +249,11 @@ public static class FishMapper
             return wf.SellValue;
         }
         double tierFactor = 1.0 + 0.25 * wf.Tier;
-        double lootchanceSum = wf.LootWeight;
-        double baseWorth = Math.Pow(5.0 * tierFactor, 2.5 - lootchanceSum);
-        if (lootchanceSum < 0.4)  baseWorth *= 1.1;
-        if (lootchanceSum < 0.15) baseWorth *= 1.25;
-        if (lootchanceSum < 0.05) baseWorth *= 1.5;
+        double lootWeight = wf.LootWeight;
+        double baseWorth = Math.Pow(5.0 * tierFactor, 2.5 - lootWeight);
+        if (lootWeight < 0.4)  baseWorth *= 1.1;
+        if (lootWeight < 0.15) baseWorth *= 1.25;
+        if (lootWeight < 0.05) baseWorth *= 1.5;
         return (float)baseWorth;
     }
 

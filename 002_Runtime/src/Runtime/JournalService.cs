@@ -15,8 +15,8 @@ namespace DorlaLix.Runtime
     {
         public Journal Journal { get; private set; }
         /// <summary>How the journal was loaded, with its species count as it is now.</summary>
-        public string Status => Journal == null ? _loaded : $"{_loaded}, {Journal.CaughtCount} species";
-        private string _loaded = "not loaded";
+        public string Status => Journal == null ? _loadStatus : $"{_loadStatus}, {Journal.CaughtCount} species";
+        private string _loadStatus = "not loaded";
         /// <summary>False when neither source decoded (even a backup) — writing would destroy real progress.</summary>
         public bool CanSave { get; private set; } = true;
         public string Path { get; private set; }
@@ -31,7 +31,7 @@ namespace DorlaLix.Runtime
             var res = SidecarStore.Load<Journal>(Path, Sidecars.PlayerJournal(id));
             Journal = res.Value;
             CanSave = res.CanSave;
-            _loaded = $"{res.Status} from {res.Source}" + (res.Problem != null ? $" ({res.Problem})" : "");
+            _loadStatus = $"{res.Status} from {res.Source}" + (res.Problem != null ? $" ({res.Problem})" : "");
             if (res.Problem != null) Plugin.Log.LogWarning("journal: " + Status);
             Changed?.Invoke();
         }

@@ -8,7 +8,7 @@ using DorlaLix.Data;
 namespace DorlaLix.Runtime {
 
     /// <summary>
-    /// The game-state-pane screenshot: catches laid out along a line facing the
+    /// The lineup screenshot: catches laid out along a line facing the
     /// camera, each with its measured length, standing on a shared base.
     ///
     /// This is staging, and it is built entirely from things that already exist at the
@@ -77,17 +77,17 @@ namespace DorlaLix.Runtime {
 
             // One caption scale for all of them, growing with the radius so the text
             // stays readable from further back.
-            var f = Mathf.Max(1f, radius / 6f);
-            var captionH = LabelHeight * f;
+            var captionScale = Mathf.Max(1f, radius / 6f);
+            var captionH = LabelHeight * captionScale;
             var font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
             var start = -total / 2f;
             for (var i = 0; i < entries.Count; i++) {
                 var e = entries[i];
-                var span = start + widths[i] / 2f;
+                var arcMid = start + widths[i] / 2f;
                 start += widths[i];
 
-                var dir = Quaternion.AngleAxis(span / radius * Mathf.Rad2Deg, Vector3.up) * forward;
+                var dir = Quaternion.AngleAxis(arcMid / radius * Mathf.Rad2Deg, Vector3.up) * forward;
                 var at = feet + dir * radius;
                 var y = floorAt?.Invoke(at) ?? feet.y;
 
@@ -99,7 +99,7 @@ namespace DorlaLix.Runtime {
                 // The catch stands above room for two caption rows; neighbouring
                 // captions alternate between the rows so wide ones don't overlap.
                 var bodyY = y + 2 * captionH + 0.2f;
-                AddLabel(slot, font, e.Label, widths[i] * LabelWiden, f, y + 0.05f + i % 2 * (captionH + 0.05f));
+                AddLabel(slot, font, e.Label, widths[i] * LabelWiden, captionScale, y + 0.05f + i % 2 * (captionH + 0.05f));
 
                 if (e.Body != null) {
                     // Parented to the slot and turned side-on to the arc, so the
@@ -109,9 +109,9 @@ namespace DorlaLix.Runtime {
                     b.rotation = Quaternion.LookRotation(Vector3.Cross(Vector3.up, dir), Vector3.up);
                     // Feet on the caption space and the slot's axis through its middle,
                     // which is the arc it is standing by.
-                    var tb = Bounds(e.Body);
-                    if (tb.HasValue) {
-                        b.position += new Vector3(at.x - tb.Value.center.x, bodyY - tb.Value.min.y, at.z - tb.Value.center.z);
+                    var bodyBounds = Bounds(e.Body);
+                    if (bodyBounds.HasValue) {
+                        b.position += new Vector3(at.x - bodyBounds.Value.center.x, bodyY - bodyBounds.Value.min.y, at.z - bodyBounds.Value.center.z);
                         bodyY = Bounds(e.Body).Value.max.y + 0.2f;
                     }
                     // Shadowless, so it casts nothing onto the fish or captions around it.

@@ -32,9 +32,9 @@ namespace DorlaLix.Runtime
         public float CloudSpread = 260f;
         public int CloudCount = 700;
         // ---- state ----
-        private float _w;                 // current world blend 0..1
+        private float _amount;            // current world blend 0..1
         public float Target;              // desired weight (set each tick)
-        public float Amount => _w;
+        public float Amount => _amount;
 
         private bool _managing;
         private float _baseDensity, _writtenDensity;
@@ -60,20 +60,20 @@ namespace DorlaLix.Runtime
 
         private void LateUpdate()
         {
-            _w = Mathf.MoveTowards(_w, Mathf.Clamp01(Target), Time.deltaTime / 6f);
+            _amount = Mathf.MoveTowards(_amount, Mathf.Clamp01(Target), Time.deltaTime / 6f);
             var cam = UnityUtil.ViewCamera();
 
             if (Target <= 0f) DismissClouds();
 
-            if (_w <= 0f)
+            if (_amount <= 0f)
             {
                 if (_managing) { ApplyEnvironment(0f); RestoreSky(); _managing = false; }
                 Show(false);
                 return;
             }
 
-            ApplyEnvironment(_w);
-            ApplySky(_w);
+            ApplyEnvironment(_amount);
+            ApplySky(_amount);
             _managing = true;
             if (cam == null) { Show(false); return; }
 
@@ -93,7 +93,7 @@ namespace DorlaLix.Runtime
 
             Color fc = RenderSettings.fogColor;
             if (!_managing || fc != _writtenFog) _baseFog = fc;
-            _writtenFog = Color.Lerp(_baseFog, FogColor, w * StreakLen);
+            _writtenFog = Color.Lerp(_baseFog, FogColor, w * 0.7f);
             RenderSettings.fogColor = _writtenFog;
 
             // Directional light (the sun is per-map; find it via the hook).
@@ -214,7 +214,7 @@ namespace DorlaLix.Runtime
             _mesh.vertices = _verts;
             _mesh.bounds = new Bounds(cp, new Vector3(44f, 40f, 44f));
 
-            SpriteMaterial.SetColor(_streakMat, new Color(0.30f, 0.33f, 0.38f) * _w);
+            SpriteMaterial.SetColor(_streakMat, new Color(0.30f, 0.33f, 0.38f) * _amount);
         }
 
         private void BuildStreaks()
@@ -271,14 +271,14 @@ namespace DorlaLix.Runtime
             target.y = Mathf.Max(target.y, CloudHeight + 4f);
             _clouds.transform.position = Vector3.Lerp(_clouds.transform.position, target, Time.deltaTime * 0.2f);
 
-            int want = Mathf.RoundToInt(CloudCount * _w);
+            int want = Mathf.RoundToInt(CloudCount * _amount);
             var em = _clouds.emission;
             em.rateOverTime = want / 30f;
 
             if (_dismissed || !_clouds.isEmitting) { _clouds.Play(true); _dismissed = false; }
 
             int have = _clouds.particleCount;
-            if (have < want * StreakLen) _clouds.Emit(Mathf.Min(25, want - have));
+            if (have < want * 0.7f) _clouds.Emit(Mathf.Min(25, want - have));
         }
 
         private void BuildClouds()
@@ -386,7 +386,7 @@ namespace DorlaLix.Runtime
             if (_parts == null || _parts.Length < n) _parts = new ParticleSystem.Particle[n];
             n = _clouds.GetParticles(_parts);
             for (int i = 0; i < n; i++)
-                _parts[i].remainingLifetime = Mathf.Min(_parts[i].remainingLifetime, UnityEngine.Random.Range(2f, Speed));
+                _parts[i].remainingLifetime = Mathf.Min(_parts[i].remainingLifetime, UnityEngine.Random.Range(2f, 12f));
             _clouds.SetParticles(_parts, n);
         }
 
@@ -401,18 +401,18 @@ namespace DorlaLix.Runtime
                 if (mats[i] == null) continue;
                 var m = new Material(mats[i]);
                 m.name = mats[i].name + " (DorlaLix storm)";
-                var el = new List<string>();
+                var changed = new List<string>();
                 // Only the tint colors; emission goes to black.
                 foreach (var p in new[] { "_BaseColor", "_Color", "_TintColor", "_MainColor" })
                 {
                     if (!m.HasProperty(p)) continue;
                     float a = m.GetColor(p).a;
                     m.SetColor(p, new Color(CloudColor.r, CloudColor.g, CloudColor.b, a));
-                    el.Add(p);
+                    changed.Add(p);
                 }
-                if (m.HasProperty("_EmissionColor")) { m.SetColor("_EmissionColor", Color.black); el.Add("_EmissionColor=black"); }
+                if (m.HasProperty("_EmissionColor")) { m.SetColor("_EmissionColor", Color.black); changed.Add("_EmissionColor=black"); }
                 mats[i] = m;
-                log.Add(m.shader.name + " [" + string.Join(", ", el) + "]");
+                log.Add(m.shader.name + " [" + string.Join(", ", changed) + "]");
             }
             r.sharedMaterials = mats;
             Debug.Log("[DorlaLix] rain clouds: smoke copy, materials " + string.Join("; ", log));

@@ -144,13 +144,12 @@ namespace DorlaLix.Runtime
             _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(h - 75));
             foreach (var line in _log) GUILayout.Label(line);
             GUILayout.EndScrollView();
-            var ev = Event.current;
-            var submit = ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter);
+            var submit = e.type == EventType.KeyDown && (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter);
             GUI.SetNextControlName("wf_input");
             _input = GUILayout.TextField(_input ?? "");
             GUI.FocusControl("wf_input");
             GUILayout.EndArea();
-            if (submit && !string.IsNullOrWhiteSpace(_input)) { Execute(_input); _input = ""; ev.Use(); }
+            if (submit && !string.IsNullOrWhiteSpace(_input)) { Execute(_input); _input = ""; e.Use(); }
         }
 
         public void Execute(string line)
@@ -188,12 +187,12 @@ namespace DorlaLix.Runtime
             else
                 at.y = cam.transform.position.y - 1.6f;
             var view = TankView.Create(cache, at, Quaternion.LookRotation(fwd, Vector3.up), 1f);
-            var dt = view.gameObject.AddComponent<DebugTank>();
-            dt._cache = cache;
-            dt._console = console;
-            dt.View = view;
-            dt.Tank = new Aquarium(cfg);   // empty, not seeded
-            return dt;
+            var debugTank = view.gameObject.AddComponent<DebugTank>();
+            debugTank._cache = cache;
+            debugTank._console = console;
+            debugTank.View = view;
+            debugTank.Tank = new Aquarium(cfg);   // empty, not seeded
+            return debugTank;
         }
 
         private void Update()

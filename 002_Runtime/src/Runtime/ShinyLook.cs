@@ -28,7 +28,7 @@ namespace DorlaLix.Runtime
         private Renderer[] _renderers = new Renderer[0];
         private readonly Dictionary<Renderer, Material[]> _originals = new Dictionary<Renderer, Material[]>();
         private ParticleSystem _sparkle;
-        private float _check;
+        private float _nextCheck;
         private bool _withSparkle = true;
 
         /// Apply (or re-apply) the shiny look to a fish root.
@@ -87,19 +87,19 @@ namespace DorlaLix.Runtime
         /// re-checking at a small fixed rate in unscaled time.
         private void LateUpdate()
         {
-            if (Time.unscaledTime < _check) return;
-            _check = Time.unscaledTime + 0.5f;
-            int live = -1;
+            if (Time.unscaledTime < _nextCheck) return;
+            _nextCheck = Time.unscaledTime + 0.5f;
+            int liveLayer = -1;
             foreach (var r in _renderers)
             {
                 if (r == null) continue;
-                if (live < 0 && r.enabled && r.gameObject.activeInHierarchy) live = r.gameObject.layer;
+                if (liveLayer < 0 && r.enabled && r.gameObject.activeInHierarchy) liveLayer = r.gameObject.layer;
                 if (r.sharedMaterials.Any(m => m != null && !IsOurs(m))) Swap(r);
             }
             // The sparkle must track the fish's render layer so the particles render
             // together with the fish.
-            if (_sparkle != null && live >= 0 && _sparkle.gameObject.layer != live)
-                _sparkle.gameObject.layer = live;
+            if (_sparkle != null && liveLayer >= 0 && _sparkle.gameObject.layer != liveLayer)
+                _sparkle.gameObject.layer = liveLayer;
         }
 
         private void AddSparkle()

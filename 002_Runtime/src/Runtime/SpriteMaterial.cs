@@ -112,8 +112,7 @@ namespace DorlaLix.Runtime
                              ?? Shader.Find(name);
                 if (shader == null || !shader.isSupported) continue;
 
-                var m = new Material(shader) { name = "wf_sprite_template" };
-                var mat = m;
+                var mat = new Material(shader) { name = "wf_sprite_template" };
 
                 if (mat.HasProperty("_AlphaClip")) mat.SetFloat("_AlphaClip", 1f);
                 if (mat.HasProperty("_Cutoff")) mat.SetFloat("_Cutoff", 0.5f);

@@ -15,7 +15,7 @@ namespace DorlaLix.Runtime
         private float _nextRam;
         private bool _ramming;
         private bool _defeated;
-        private float _gone;
+        private float _goneAt;
 
         public bool Leaving { get; private set; }
 
@@ -33,7 +33,7 @@ namespace DorlaLix.Runtime
             if (Leaving) return;
             Leaving = true;
             _defeated = defeated;
-            _gone = Time.time + LeaveSeconds;
+            _goneAt = Time.time + LeaveSeconds;
             if (defeated) DeadFloat.BellyUp(this);
         }
 
@@ -60,7 +60,7 @@ namespace DorlaLix.Runtime
             Vector3 local = _tank.transform.InverseTransformPoint(from);
             if (Leaving)
             {
-                if (Time.time >= _gone) { Destroy(gameObject); return; }
+                if (Time.time >= _goneAt) { Destroy(gameObject); return; }
                 Vector3 away = _tank.transform.rotation * new Vector3(local.x, 0f, local.z).normalized;
                 transform.position += (_defeated ? Vector3.down * 0.5f : away * 3f) * Time.deltaTime;
             }

@@ -306,15 +306,15 @@ namespace DorlaLix.Runtime
                 SpriteFish.LengthMeters(def, 1f), Size.x * 0.4f, water * 0.8f / opaqueLen);
 
             Vector3 waterMid = transform.TransformPoint(0f, SandTop + water / 2f, 0f);
-            var go = SpriteFish.Create(_cache, def, f.Quality, waterMid, len, f.Shiny || f.Drip);
-            if (go == null) return null;
-            go.transform.SetParent(_fishRoot, worldPositionStays: true);
+            var sprite = SpriteFish.Create(_cache, def, f.Quality, waterMid, len, f.Shiny || f.Drip);
+            if (sprite == null) return null;
+            sprite.transform.SetParent(_fishRoot, worldPositionStays: true);
 
             Vector2 opaque = OpaqueSize(def);
-            var swim = go.gameObject.AddComponent<TankSwim>();
+            var swim = sprite.gameObject.AddComponent<TankSwim>();
             swim.Init(this, len * opaque.x / 2f, len * Mathf.Max(0.2f, opaque.y) / 2f, (int)f.Uid);
-            _fish[f.Uid] = go.gameObject;
-            return go.gameObject;
+            _fish[f.Uid] = sprite.gameObject;
+            return sprite.gameObject;
         }
 
         // Fish with no sprite: use the game's 3D model instead.
@@ -375,12 +375,12 @@ namespace DorlaLix.Runtime
                 ?? _cache.Defs.OrderByDescending(d => d.Wf.AvgSizeCm).FirstOrDefault();
             if (def == null) return;
 
-            SpriteFish go = SpriteFish.Create(
+            SpriteFish sprite = SpriteFish.Create(
                 _cache, def, Quality.Normal, transform.position, 1.6f, false);
-            if (go == null) return;
+            if (sprite == null) return;
             _endedDefeated = null;
-            go.transform.SetParent(transform, worldPositionStays: true);
-            _threat = go.gameObject.AddComponent<TankThreat>();
+            sprite.transform.SetParent(transform, worldPositionStays: true);
+            _threat = sprite.gameObject.AddComponent<TankThreat>();
             _threat.Init(this);
         }
 
@@ -396,10 +396,10 @@ namespace DorlaLix.Runtime
         public static string StatusText(Aquarium tank)
         {
             AquariumState s = tank.State;
-            double roomMin = tank.Config.TankDayRealMinutes;
+            double minutesPerDay = tank.Config.TankDayRealMinutes;
             string Countdown(double days)
             {
-                double sec = Math.Max(0, days * roomMin * 60);
+                double sec = Math.Max(0, days * minutesPerDay * 60);
                 return $"{(int)(sec / 60)}:{(int)(sec % 60):00}";
             }
             int hungry = s.Fish.Count(f => f.Hunger < tank.Config.FeedBelow && f.Hunger > 0);

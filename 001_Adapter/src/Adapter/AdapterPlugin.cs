@@ -145,7 +145,7 @@ namespace DorlaLix.Adapter
     }
 
     // Host economy ledger: every catch, purchase and tank payout logged as JSON
-    // lines in %LOCALAPPDATA%\WFxHTF\logs. `econ.summary` reads the same totals
+    // lines in %LOCALAPPDATA%\DorlaLix\logs. `econ.summary` reads the same totals
     // on demand. Host only: the simulation, the money and the payouts all run there.
     internal sealed class EconomyLog
     {
@@ -169,7 +169,7 @@ namespace DorlaLix.Adapter
 
         private void Write(string kind, params (string, object)[] fields)
         {
-            try { _t.Seen(Now); _log?.Write(Now, kind, fields); }
+            try { _tally.Seen(Now); _log?.Write(Now, kind, fields); }
             catch (Exception e)
             {
                 if (!_warned) { _warned = true; AdapterPlugin.Log.LogWarning("economy log: " + e.Message); }
@@ -179,7 +179,7 @@ namespace DorlaLix.Adapter
         // ---- lifecycle ----
 
         private bool _enabled;
-        private DorlaLix.Core.SessionTally _t = new DorlaLix.Core.SessionTally();
+        private DorlaLix.Core.SessionTally _tally = new DorlaLix.Core.SessionTally();
         private DorlaLix.Core.JsonLinesLog _log;
         private float _nextSnapshot;
         private bool _warned;
@@ -187,7 +187,7 @@ namespace DorlaLix.Adapter
         public void OnWorldLoaded(string world)
         {
             Close();
-            _t = new DorlaLix.Core.SessionTally(); // per-session counters only make sense per world
+            _tally = new DorlaLix.Core.SessionTally(); // per-session counters only make sense per world
             _hooked.Clear();
             if (!_enabled) return;
             try
@@ -208,7 +208,7 @@ namespace DorlaLix.Adapter
 
         public void OnWorldUnloaded()
         {
-            if (_log != null) Write("end", ("summary", _t.Report()));
+            if (_log != null) Write("end", ("summary", _tally.Report()));
             Close();
         }
 
@@ -219,7 +219,7 @@ namespace DorlaLix.Adapter
         {
             if (Time.unscaledTime < _nextSnapshot) return;
             _nextSnapshot = Time.unscaledTime + 60f;
-            if (tank != null) _t.Tray(tank.State.TrayCoins);
+            if (tank != null) _tally.Tray(tank.State.TrayCoins);
             int money = MoneyManager.Instance != null ? MoneyManager.Instance._money.Value : MoneyManager.Money;
             Write("snapshot",
                 ("money", money),
@@ -251,9 +251,9 @@ namespace DorlaLix.Adapter
             _hooked.Add(item);
             if (tag != null)
             {
-                _t.WfBites++;
-                _t.WfQualities[Mathf.Clamp((int)tag.Quality, 0, _t.WfQualities.Length - 1)]++;
-                if (tag.Shiny) _t.ShinyBites++;
+                _tally.WfBites++;
+                _tally.WfQualities[Mathf.Clamp((int)tag.Quality, 0, _tally.WfQualities.Length - 1)]++;
+                if (tag.Shiny) _tally.ShinyBites++;
                 Write("bite", ("wf", true), ("species", tag.SpeciesId), ("quality", tag.Quality.ToString()),
                     ("shiny", tag.Shiny), ("kg", System.Math.Round(tag.WeightKg, 2)),
                     ("worth", (int)(tag.Worth * tag.WeightMultiplier)), ("lure", tag.LureTier),
@@ -261,7 +261,7 @@ namespace DorlaLix.Adapter
             }
             else
             {
-                if (item.Creature != null) _t.NativeBites++;
+                if (item.Creature != null) _tally.NativeBites++;
                 Write("bite", ("wf", false), ("species", NativeFish.IdOf(item)), ("creature", item.Creature != null),
                     ("worth", item.TotalWorth), ("bait", bait), ("generalLure", generalLure),
                     ("shiny", NativeShiny.Instance?.Is(item) ?? false),
@@ -271,7 +271,7 @@ namespace DorlaLix.Adapter
 
         public void OnTnt(DorlaLix.Core.WfItemTag tag)
         {
-            _t.TntWf++; // bites already count it, this is the TNT mix
+            _tally.TntWf++; // bites already count it, this is the TNT mix
             Write("tnt", ("species", tag.SpeciesId), ("quality", tag.Quality.ToString()),
                 ("shiny", tag.Shiny), ("worth", (int)(tag.Worth * tag.WeightMultiplier)));
         }
@@ -279,7 +279,7 @@ namespace DorlaLix.Adapter
         public void OnDeath(Creature c, DorlaLix.Core.WfItemTag tag)
         {
             if (c == null || !_hooked.Remove((Item)c)) return; // teardown deaths, or a loot roll that never bit
-            if (tag != null) _t.WfLanded++; else _t.NativeLanded++;
+            if (tag != null) _tally.WfLanded++; else _tally.NativeLanded++;
             Write("landed", ("wf", tag != null), ("species", tag?.SpeciesId ?? NativeFish.IdOf(c)));
         }
 
@@ -297,9 +297,9 @@ namespace DorlaLix.Adapter
             var tag = WfFishService.Instance?.TagOf(item);
             int worth = item.TotalWorth;
             bool paid = item.Currency != Currency.Euro; // SellItem already banked it
-            if (tag != null && paid) { _t.WfSold++; _t.WfIncome += worth; }
-            else if (item.Creature != null && paid) { _t.NativeSold++; _t.NativeIncome += worth; }
-            else { _t.OtherSold++; _t.OtherIncome += paid ? worth : 0; }
+            if (tag != null && paid) { _tally.WfSold++; _tally.WfIncome += worth; }
+            else if (item.Creature != null && paid) { _tally.NativeSold++; _tally.NativeIncome += worth; }
+            else { _tally.OtherSold++; _tally.OtherIncome += paid ? worth : 0; }
             Write("sold", ("wf", tag != null), ("species", tag?.SpeciesId ?? NativeFish.IdOf(item)),
                 ("worth", worth), ("currency", item.Currency.ToString()),
                 ("quality", tag?.Quality.ToString()), ("shiny", tag?.Shiny ?? false));
@@ -315,12 +315,12 @@ namespace DorlaLix.Adapter
             {
                 case DorlaLix.Core.AqRequestKind.Deposit:
                     var f = tank?.State.Fish.Find(x => x.Uid == r.Amount);
-                    _t.Deposits++; _t.DepositedValue += f?.Value ?? 0;
+                    _tally.Deposits++; _tally.DepositedValue += f?.Value ?? 0;
                     Write("deposit", ("species", f?.SpeciesId), ("value", f?.Value ?? 0),
                         ("shiny", f != null && (f.Shiny || (f.Drip && !NativeFish.IsNative(f.SpeciesId)))), ("by", sender.ToString()));
                     break;
                 case DorlaLix.Core.AqRequestKind.Upgrade:
-                    _t.Upgrades++; _t.UpgradeSpent += r.Amount;
+                    _tally.Upgrades++; _tally.UpgradeSpent += r.Amount;
                     Write("upgrade", ("type", req.Upgrade.ToString()), ("cost", r.Amount));
                     break;
                 case DorlaLix.Core.AqRequestKind.Collect:
@@ -340,7 +340,7 @@ namespace DorlaLix.Adapter
         public void OnFood(Item item)
         {
             if (item == null) return;
-            _t.FoodItems++; _t.FoodValue += item.TotalWorth;
+            _tally.FoodItems++; _tally.FoodValue += item.TotalWorth;
             var tag = WfFishService.Instance?.TagOf(item);
             Write("food", ("wf", tag != null), ("species", tag?.SpeciesId ?? NativeFish.IdOf(item)),
                 ("worth", item.TotalWorth));
@@ -353,7 +353,7 @@ namespace DorlaLix.Adapter
 
         public void OnPaid(ulong player, int coins)
         {
-            _t.TankPaid += coins;
+            _tally.TankPaid += coins;
             Write("payout", ("to", player.ToString()), ("coins", coins));
         }
 
@@ -362,10 +362,10 @@ namespace DorlaLix.Adapter
             if (events == null) return;
             foreach (var e in events)
             {
-                if (e.Kind == DorlaLix.Core.AqEventKind.FishDied) _t.TankDeaths++;
+                if (e.Kind == DorlaLix.Core.AqEventKind.FishDied) _tally.TankDeaths++;
                 else if (e.Kind == DorlaLix.Core.AqEventKind.AttackEnded)
                 {
-                    if (e.Defeated) _t.AttacksWon++; else _t.AttacksLost++;
+                    if (e.Defeated) _tally.AttacksWon++; else _tally.AttacksLost++;
                 }
                 Write("tank", ("event", e.Kind.ToString()), ("species", e.SpeciesId),
                     ("reason", e.Reason), ("defeated", e.Defeated));
@@ -378,9 +378,9 @@ namespace DorlaLix.Adapter
             {
                 if (!Game.IsHost) return "host only (the economy runs on the host)";
                 var tank = TankService.Instance?.HostTank;
-                if (tank != null) _t.Tray(tank.State.TrayCoins);
-                _t.Seen(Now);
-                return _t.Report() + "\nlog: " + (_log?.Path ?? (_enabled ? "none yet (load a world)" : "off (config Debug.EconomyLog)"));
+                if (tank != null) _tally.Tray(tank.State.TrayCoins);
+                _tally.Seen(Now);
+                return _tally.Report() + "\nlog: " + (_log?.Path ?? (_enabled ? "none yet (load a world)" : "off (config Debug.EconomyLog)"));
             });
             c.Register("econ.reset", "start a fresh economy tally and log file (host)", _ =>
             {

@@ -62,9 +62,9 @@ namespace DorlaLix.Adapter
             {
                 if (OnlineIslandManager.Instance == null || IslandManager.IsLoading
                     || Island.CurIsland == null) return -1;
-                byte a = OnlineIslandManager.ActiveIsland;
-                return IslandManager.IsMainIsland(a) && !Island.CurIsland.IsMini
-                    ? a : -1;
+                byte island = OnlineIslandManager.ActiveIsland;
+                return IslandManager.IsMainIsland(island) && !Island.CurIsland.IsMini
+                    ? island : -1;
             }
         }
 

@@ -5,7 +5,6 @@ using FishNet.Connection;
 using FishNet.Managing;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using DorlaLix.Core;
 using DorlaLix.Data;
 using DorlaLix.Runtime;
@@ -118,7 +117,7 @@ internal sealed class GamePorts : IAquariumPorts
             || now.WeightKg != fish.WeightKg || now.Drip != fish.Drip || now.Shiny != fish.Shiny)
             return false;
         WfFishService.Instance?.Forget(item);
-        item.DestroyItem((byte)0, byte.MaxValue);
+        item.DestroyItem();
         return true;
     }
 
@@ -131,7 +130,7 @@ internal sealed class GamePorts : IAquariumPorts
         if (item == null || item.Creature.BossType != BossType.None) return 0;
         try { EconomyLog.Instance?.OnFood(item); } catch { }     // the ledger line keeps the catch
         WfFishService.Instance?.Forget(item);
-        item.DestroyItem((byte)3, byte.MaxValue);
+        item.DestroyItem(3);
         return Plugin.Instance.Aquarium.FoodUnitsPerItem;
     }
 
@@ -195,7 +194,7 @@ internal sealed class GamePorts : IAquariumPorts
             created._bettingMultiplier.Value = Finite(fish.BetMultiplier, 1f, 0f, 1000f);
             created._killScoreMultiplier.Value = Finite(fish.KillScore, 1f, 0f, 100f);
             created.ServerKillOnSpawn();
-            Server.Instance.Spawn(created.gameObject, null, default(Scene));
+            Server.Instance.Spawn(created.gameObject);
             return true;
         }
         catch (Exception e)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using BepInEx.Logging;
@@ -125,7 +126,7 @@ namespace DorlaLix.Adapter
             try
             {
                 WfFishService.Instance.Forget(item);
-                item.DestroyItem(4, 0xff);
+                item.DestroyItem(4);
                 SlotMachineManager.RollRandom(player);
             }
             finally
@@ -154,7 +155,7 @@ namespace DorlaLix.Adapter
             return true;
         }
 
-        private static bool HasLegendary(SkinPreset p) => p != null && System.Linq.Enumerable.Any(p.Skins, s => s.Rarity == Rarity.Legendary);
+        private static bool HasLegendary(SkinPreset p) => p != null && p.Skins.Any(s => s.Rarity == Rarity.Legendary);
     }
 
     /// <summary>
@@ -251,13 +252,13 @@ namespace DorlaLix.Adapter
                     {
                         var m = SteamNetworkingMessage_t.FromIntPtr(_buf[i]);
                         ulong from = m.m_identityPeer.GetSteamID64();
-                        if (m.m_cbSize <= 0 || m.m_cbSize > 524288 || from == 0 || !accept(from, m.m_cbSize))
+                        if (m.m_cbSize <= 0 || m.m_cbSize > MessageCodec.MaxBytes || from == 0 || !accept(from, m.m_cbSize))
                         {
                             Dropped++;
                             continue;
                         }
                         var data = new byte[m.m_cbSize];
-                        Marshal.Copy(m.m_pData, data, 0, (int)m.m_cbSize);
+                        Marshal.Copy(m.m_pData, data, 0, m.m_cbSize);
                         BytesIn += data.Length;
                         MsgsIn++;
                         onMessage(from, data);

@@ -40,7 +40,7 @@ namespace DorlaLix.Adapter
         private static readonly Color CharmColour = new(0.75f, 0.92f, 1f);
 
         // Rendering: the charm's orb floats over every opted-in player's head; a switched-on lure renders that player's
-        // special baits upside down.
+        // special baits colour-inverted.
         private readonly Dictionary<ulong, GlowOrb> _orbs = new();
         private readonly Dictionary<ulong, GameObject> _invertedBaits = new();
 
@@ -208,7 +208,7 @@ namespace DorlaLix.Adapter
         private ShopStand? Build(Component anchor, Vector3[] offsets, string name, GameObject display, System.Func<string> prompt, System.Action<Player> use)
         {
             var a = anchor.transform;
-            var back = Axes(a).Forward;
+            var facing = Axes(a).Forward;
             foreach (var off in offsets)
             {
                 var at = a.position + off;
@@ -216,7 +216,7 @@ namespace DorlaLix.Adapter
                     && hit.normal.y >= 0.7f && hit.point.y <= a.position.y + 0.5f
                     && !Physics.CheckBox(hit.point + Vector3.up * 0.8f, new Vector3(0.35f, 0.7f, 0.35f), Quaternion.identity, Game.PlacementBlockers & ~Game.Ground, QueryTriggerInteraction.Ignore))
                 {
-                    var stand = ShopStand.Create(name, hit.point, Quaternion.LookRotation(back, Vector3.up), display, 1.05f);
+                    var stand = ShopStand.Create(name, hit.point, Quaternion.LookRotation(facing, Vector3.up), display, 1.05f);
                     // Buy prompt centred on the stand: TankInteractable measures rendered bounds, which for a stand holding an
                     // orb is that ~1.5 m sphere, so the prompt tracked the orb instead of the pedestal. Size it for the pedestal.
                     var promptPoint = new GameObject("InteractPoint").transform;
@@ -381,7 +381,7 @@ namespace DorlaLix.Adapter
                     if (stale != null) Destroy(stale.gameObject);
                     _orbs.Remove(id);
                 }
-                // Special baits, upside down, while this player has the lure switched on.
+                // Special baits, colour-inverted, while this player has the lure switched on.
                 var rod = player.Holding != null && player.Holding.HeldItem != null ? player.Holding.HeldItem.FishingRod : null;
                 var bait = rod != null && rod.Bait != null ? rod.Bait.gameObject : null;
                 bool inverted = keys?.WfLureOn == true && bait != null;

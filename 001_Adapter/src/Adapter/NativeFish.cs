@@ -95,12 +95,12 @@ namespace DorlaLix.Adapter
             if (c == null) { AdapterPlugin.Log.LogWarning("tank: no How to Fish creature named " + speciesId); return null; }
             var model = new GameObject("DorlaLix " + c.name + (drip ? " (drip)" : ""));
             Transform src = c.transform;
-            GameObject normal = _normalLook(c), drop = _dripLook(c);
-            GameObject on = drip && drop != null ? drop : normal, off = on == drop ? normal : drop;
+            GameObject normal = _normalLook(c), dripLook = _dripLook(c);
+            GameObject on = drip && dripLook != null ? dripLook : normal, off = on == dripLook ? normal : dripLook;
             bool Include(Transform x) =>
                 // The other look's subtree never counts, or the model would show both looks at once.
                 (off == null || off == on || !x.IsChildOf(off.transform)) && Shown(x, src, on != null ? on.transform : null);
-            if (drip && drop == null) AdapterPlugin.Log.LogWarning(
+            if (drip && dripLook == null) AdapterPlugin.Log.LogWarning(
                 "tank: " + speciesId + " has no drip look; showing the normal one");
             var cloned = new List<(Mesh mesh, Material[] mats, Transform ancestor)>();
             foreach (MeshFilter mf in c.GetComponentsInChildren<MeshFilter>(true))

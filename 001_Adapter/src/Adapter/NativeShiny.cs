@@ -20,7 +20,7 @@ namespace DorlaLix.Adapter
     internal sealed class NativeShiny
     {
         public static NativeShiny Instance { get; private set; }
-        private DorlaLix.Runtime.Plugin P => DorlaLix.Runtime.Plugin.Instance;
+        private Plugin P => Plugin.Instance;
 
         /// Patch the game's boss start, save load and item name. The patches are statics that reach the
         /// instance through Instance.
@@ -153,7 +153,7 @@ namespace DorlaLix.Adapter
         private static void LoadPostfix(Creature __instance, SavedItem savedItem)
         {
             NativeShiny s = Instance;
-            if (s == null || __instance == null || savedItem == null || !FishNet.InstanceFinder.IsServerStarted) return;
+            if (s == null || __instance == null || savedItem == null || !InstanceFinder.IsServerStarted) return;
             if (!s._worldLoaded)
             {
                 s._pendingLoads.RemoveAll(p => p.creature == null);
@@ -239,20 +239,20 @@ namespace DorlaLix.Adapter
             if (TryApplyRemote(m)) return;
             _remotePending.RemoveAll(p => p.mark.ObjectId == m.ObjectId);
             if (_remotePending.Count >= 300) _remotePending.RemoveAt(0);
-            _remotePending.Add((m, UnityEngine.Time.unscaledTime));
+            _remotePending.Add((m, Time.unscaledTime));
         }
 
         /// Retries the marks that had no live item yet; drops those older than a minute.
         public void RetryRemote()
         {
             for (int i = _remotePending.Count - 1; i >= 0; i--)
-                if (TryApplyRemote(_remotePending[i].Item1)) _remotePending.RemoveAt(i);
-                else if (UnityEngine.Time.unscaledTime - _remotePending[i].Item2 > 60f) _remotePending.RemoveAt(i);
+                if (TryApplyRemote(_remotePending[i].mark)) _remotePending.RemoveAt(i);
+                else if (Time.unscaledTime - _remotePending[i].at > 60f) _remotePending.RemoveAt(i);
         }
 
         private bool TryApplyRemote(ShinyMark m)
         {
-            var cm = InstanceFinder.ClientManager as ClientManager;
+            var cm = InstanceFinder.ClientManager;
             if (cm == null || cm.Objects == null || !cm.Objects.Spawned.TryGetValue(m.ObjectId, out NetworkObject no) || no == null) return false;
             Item item = no.GetComponent<Item>();
             if (item == null || item.ID != m.ItemId) return false;

@@ -49,7 +49,7 @@ namespace DorlaLix.Adapter
             public int Dropped;
             public double LastSnapshot = double.NegativeInfinity; // request cooldown
             public double LastWorldSent = double.NegativeInfinity; // hello-triggered world burst cooldown
-            public bool Warned;                // mismatch chatted once per session
+            public bool Greeted;               // first hello handled: join logged, warnings chatted once per session
             public bool HasCache;              // was the bucket at the last hello?
         }
 
@@ -59,8 +59,8 @@ namespace DorlaLix.Adapter
         readonly Dictionary<ulong, Peer> _peers = new Dictionary<ulong, Peer>();
         readonly HashSet<ulong> _present = new HashSet<ulong>(); // who's in the lobby now
         readonly AqBroadcaster _bc = new AqBroadcaster();
-        /// <summary>Fish World catches whose tag still needs its Item's NetworkObjectId
-        /// (the adapter calls BeginTag before the respawn, the Item exists after). Newest last.</summary>
+        /// <summary>WEBFISHING catches whose tag still needs its Item's NetworkObjectId
+        /// (the adapter calls OnTagged before the respawn, the Item exists after). Newest last.</summary>
         readonly List<(Item, SpawnTag, float)> _outTags = new List<(Item, SpawnTag, float)>();
         readonly List<(Item, ShinyMark, float)> _outMarks = new List<(Item, ShinyMark, float)>();
         bool? _sentRain;
@@ -87,7 +87,7 @@ namespace DorlaLix.Adapter
         const int MaxHelloTries = 40;
         AqMirror _mirror;
         bool? _clientRain;
-        /// <summary>The host's Fish Friend shop-owner list; null until one arrives (old host = no discounts).</summary>
+        /// <summary>The host's key-item owner list; null until one arrives.</summary>
         public KeyItemsState ClientKeyItems { get; private set; }
         /// <summary>Tank requests sent to the host, awaiting their result.</summary>
         readonly PendingRequests _pending = new PendingRequests();
@@ -111,7 +111,7 @@ namespace DorlaLix.Adapter
         {
             // When the client's WEBFISHING fish finish loading after WE connect,
             // tell the host so they answer like everyone else (the WEBFISHING
-            // equivalent of Fish Friend's late key-item resync).
+            // equivalent of a late key-item resync).
             if (P != null) P.CacheLoaded += OnCacheLoaded;
         }
 
@@ -227,11 +227,11 @@ namespace DorlaLix.Adapter
         Handshake MyHello() => new Handshake
         {
             ModVersion = "1.0.1",
-            Protocol = 1,
+            Protocol = MessageCodec.Protocol,
             // for the WEBFISHING compatibility warning: species ids index a
             // netcode-built array, so they only mean the same fish when the
             // game builds and the fish definitions (min/max mass) match
-            GameBuild = UnityEngine.Application.version,
+            GameBuild = Application.version,
             FishDefHash = P.Cache.Loaded ? P.Cache.FishDefHash : null,
             HasCache = P.Cache.Loaded,
             SteamId = Identity.SteamId,
@@ -288,7 +288,7 @@ namespace DorlaLix.Adapter
             for (int i = _outTags.Count - 1; i >= 0; i--)
             {
                 var (item, tag, at) = _outTags[i];
-                if (item == null || UnityEngine.Time.unscaledTime - at > 30f) { _outTags.RemoveAt(i); continue; }
+                if (item == null || Time.unscaledTime - at > 30f) { _outTags.RemoveAt(i); continue; }
                 if (!item.IsSpawned) continue; // still travelling, try again next tick
                 tag.ObjectId = item.ObjectId;
                 Broadcast(tag);
@@ -298,7 +298,7 @@ namespace DorlaLix.Adapter
             for (int i = _outMarks.Count - 1; i >= 0; i--)
             {
                 var (item, mark, at) = _outMarks[i];
-                if (item == null || UnityEngine.Time.unscaledTime - at > 30f) { _outMarks.RemoveAt(i); continue; }
+                if (item == null || Time.unscaledTime - at > 30f) { _outMarks.RemoveAt(i); continue; }
                 if (!item.IsSpawned) continue;
                 mark.ObjectId = item.ObjectId;
                 Broadcast(mark);
@@ -343,7 +343,7 @@ namespace DorlaLix.Adapter
             peer.Name = Game.NameOf(peer.Id) ?? peer.Name;
             peer.Compat = NetCompat.Check(MyHello(), hs, peer.Name);
             // Fish cache that came late: re-send the world so they see tank fish.
-            if (peer.Warned && hs.HasCache && !peer.HasCache)
+            if (peer.Greeted && hs.HasCache && !peer.HasCache)
             {
                 AdapterPlugin.Log.LogInfo($"net: {peer.Name} set up the WEBFISHING fish");
                 TryChat($"{NetCompat.Clean(peer.Name, 32)} can see WEBFISHING fish now.");
@@ -353,9 +353,9 @@ namespace DorlaLix.Adapter
             peer.HasCache = hs.HasCache;
             Send(peer.Id, MyHello());
 
-            if (!peer.Warned)
+            if (!peer.Greeted)
             {
-                peer.Warned = true;
+                peer.Greeted = true;
                 AdapterPlugin.Log.LogInfo($"net: {peer.Name} joined with DorlaLix {hs.ModVersion} (protocol {hs.Protocol}, cache {hs.HasCache}): " + (peer.Linked ? "linked" : "not linked") + (peer.Compat.Warnings.Count > 0 ? "; " + string.Join(" ", peer.Compat.Warnings) : ""));
                 foreach (var w in peer.Compat.Warnings) TryChat(w);
             }
@@ -403,7 +403,7 @@ namespace DorlaLix.Adapter
             _bc.Poke();
         }
 
-        /// <summary>Fish Friend: the host's ownership list changed (hire, fire, or Coral heal) - push it to the tank's sharers.</summary>
+        /// <summary>The host's key-item owner list changed (bought, toggled or given) - push it to the tank's sharers.</summary>
         public void OnKeyItemsChanged()
         {
             var kis = TankService.Instance?.KeyItems;
@@ -415,7 +415,7 @@ namespace DorlaLix.Adapter
 		{
 			if (_role != Role.Host || item == null || !AnyoneListening) return;
 			_outMarks.RemoveAll(t => t.Item1 == item);
-			_outMarks.Add((item, new ShinyMark { ItemId = item.ID }, UnityEngine.Time.unscaledTime));
+			_outMarks.Add((item, new ShinyMark { ItemId = item.ID }, Time.unscaledTime));
 		}
 
         /// <summary>A WEBFISHING catch: the adapter tagged it before the server replaced it; queue the tag until the
@@ -424,7 +424,7 @@ namespace DorlaLix.Adapter
         {
             if (_role != Role.Host || item == null || msg == null || !AnyoneListening) return;
             _outTags.RemoveAll(t => t.Item1 == item); // shouldn't happen (spawn ids never repeat), but cheap insurance
-            _outTags.Add((item, msg, UnityEngine.Time.unscaledTime));
+            _outTags.Add((item, msg, Time.unscaledTime));
         }
 
         /// <summary>Event-ring entries added outside the tick (connect, debug.tank add|feed from the host's own console).</summary>
@@ -579,7 +579,7 @@ namespace DorlaLix.Adapter
             {
                 var lines = new List<string>
                 {
-                    $"role {_role}; steam lobby {(SteamLink.Available ? "yes" : "no (offline: solo, no transport)")}, channel {22342}",
+                    $"role {_role}; steam lobby {(SteamLink.Available ? "yes" : "no (offline: solo, no transport)")}, channel {SteamLink.Channel}",
                     $"sent {_link.MsgsOut} msgs / {_link.BytesOut / 1024.0:0.0} KB, received {_link.MsgsIn} / {_link.BytesIn / 1024.0:0.0} KB, send failures {_link.SendFailures}, dropped {_link.Dropped}" + (_link.LastProblem != null ? "\nlast problem: " + _link.LastProblem : ""),
                 };
                 if (_role == Role.Host)

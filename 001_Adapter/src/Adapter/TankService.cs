@@ -28,7 +28,7 @@ namespace DorlaLix.Adapter
         // null while this client shows a host's aquarium
         public KeyItems KeyItems => _client ? null : _keyItems;
         public bool Raining => _rain != null && _rain.Raining;
-        public bool RainFishActive => Data.FishMapper.RainConditionActive(P.Mapping.RainCondition, Raining);
+        public bool RainFishActive => FishMapper.RainConditionActive(P.Mapping.RainCondition, Raining);
         public Aquarium Tank => _tank;
         public Aquarium HostTank => _client ? null : _tank;  // null while relaying a host's tank
         public Vector3? TankPosition => _view != null ? (Vector3?)_view.transform.position : null;
@@ -660,9 +660,9 @@ namespace DorlaLix.Adapter
 
         private string FishLabel(AqFish f)
         {
-            bool drip = f.SpeciesId.StartsWith("htf:");
-            string name = (f.Shiny || (!drip && f.Drip) ? "Shiny " : "") + GameHooks.SpeciesName(P.Cache, f.SpeciesId);
-            return drip ? name + (f.Drip ? " (drip)" : "") : name + $" ({f.Quality})";
+            bool native = f.SpeciesId.StartsWith(NativeFish.Prefix);
+            string name = (f.Shiny || (!native && f.Drip) ? "Shiny " : "") + GameHooks.SpeciesName(P.Cache, f.SpeciesId);
+            return native ? name + (f.Drip ? " (drip)" : "") : name + $" ({f.Quality})";
         }
 
         private List<TankMenu.Item> TakeOutItems()
@@ -727,26 +727,26 @@ namespace DorlaLix.Adapter
             // Put in: a dead creature in hand, or a dead one standing next to the tank.
             ulong self = Identity.SteamId;
             Item held = GamePorts.HeldDeadCreature(self);
-            Item standing = GamePorts.Offered(self);
+            Item offered = GamePorts.Offered(self);
             string heldName = held != null ? held.GetName() : null;
-            bool standingIsBoss = standing != null && standing.Creature != null && standing.Creature.BossType != default(BossType);
-            bool describable = GamePorts.Describe(standing, out int _) != null;
+            bool offeredIsBoss = offered != null && offered.Creature != null && offered.Creature.BossType != BossType.None;
+            bool describable = GamePorts.Describe(offered, out int _) != null;
             bool full = _tank.State.Fish.Count >= _tank.Capacity;
             items.Add(new TankMenu.Item
             {
-                Label = standing == null
+                Label = offered == null
                     ? "Put in a fish (hold a dead fish"
                       + (GamePorts.AllowsBosses(_tank) ? ", or stand a dead boss next to the tank)" : ")")
                     : !describable
-                          ? (standingIsBoss ? $"{standing.GetName()}: bosses fit after the last tank upgrade" : $"{standing.GetName()} can't live in the tank")
+                          ? (offeredIsBoss ? $"{offered.GetName()}: bosses fit after the last tank upgrade" : $"{offered.GetName()} can't live in the tank")
                           : full
                     ? "Tank full"
-                    : $"Put in: {standing.GetName()}" + (standingIsBoss && standing != held ? " (next to the tank)" : ""),
-                Enabled = standing != null && describable && !full,
+                    : $"Put in: {offered.GetName()}" + (offeredIsBoss && offered != held ? " (next to the tank)" : ""),
+                Enabled = offered != null && describable && !full,
                 OnClick = () => Request(AqRequestKind.Deposit, null, r => Say(r, "Into the tank it goes"))
             });
             // a boss in hand isn't fed
-            if (held != null && held.Creature.BossType != default(BossType))
+            if (held != null && held.Creature.BossType != BossType.None)
             {
                 held = null;
             }
@@ -793,14 +793,13 @@ namespace DorlaLix.Adapter
             foreach (UpgradeType u in (UpgradeType[])Enum.GetValues(typeof(UpgradeType)))
             {
                 int? cost = _tank.UpgradeCost(u);
-                UpgradeType captured = u;
                 items.Add(new TankMenu.Item
                 {
                     Label = cost == null ? UpgradeName(u) + ": max level"
                                          : $"{UpgradeName(u)}: ${cost} (you have ${MoneyManager.Money})",
                     Enabled = cost != null && MoneyManager.Money >= cost.Value,
-                    OnClick = () => Request(AqRequestKind.Upgrade, q => q.Upgrade = captured,
-                                            r => Say(r, UpgradeName(captured) + " upgraded"))
+                    OnClick = () => Request(AqRequestKind.Upgrade, q => q.Upgrade = u,
+                                            r => Say(r, UpgradeName(u) + " upgraded"))
                 });
             }
 
@@ -870,7 +869,7 @@ namespace DorlaLix.Adapter
                 return;
             }
 
-            Camera cam = DorlaLix.Runtime.UnityUtil.ViewCamera();
+            Camera cam = UnityUtil.ViewCamera();
             float yaw = cam != null ? cam.transform.eulerAngles.y : 0f;
             var rules = new PlacementRules
             {
@@ -973,14 +972,12 @@ namespace DorlaLix.Adapter
                 }
                 var rng = new System.Random();
                 int added = 0;
-                long uid = 0;
-                string error = null;
                 foreach (FishDef def in P.Cache.Defs.OrderBy(x => rng.Next()).Take(_tank.Capacity - _tank.State.Fish.Count))
                 {
                     int baseWorth = Math.Max(1, Mathf.RoundToInt(20f * def.Htf.RelativeWorth));
                     if (_tank.TryDeposit(def.Id, def.Htf.WeightKgMean, (Quality)rng.Next(0, 6),
                                          Identity.SteamId, Identity.Name, baseWorth,
-                                         out uid, out error, false, false, 0f, 1f, 1f))
+                                         out _, out _))
                     {
                         added++;
                     }

@@ -85,7 +85,7 @@ internal sealed class ThreatController
                                 Vector3.down, out RaycastHit hit, 12f, Game.Ground, QueryTriggerInteraction.Ignore)
                 && hit.point.y > Game.WaterHeightAt(hit.point) + 0.3f)
             {
-                return hit.point + Vector3.up * 1f;
+                return hit.point + Vector3.up;
             }
         }
         return tankPos + Vector3.up * 3f;

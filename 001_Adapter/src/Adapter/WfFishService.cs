@@ -39,7 +39,7 @@ internal sealed class WfFishService
     private static Dictionary<string, HashSet<int>> _gameTables;
     private static int _blasts;
     private static Player _blastBy;
-    private const int LineupPage = 8;
+    private const int LineupPageSize = 8;
     private int _lineupPage;
 
     private readonly Rng _rng = new((ulong)DateTime.UtcNow.Ticks);
@@ -169,9 +169,9 @@ internal sealed class WfFishService
 
     private bool TryApplyRemote(SpawnTag m)
     {
-        var spawned = InstanceFinder.ClientManager;
-        if (spawned == null || spawned.Objects == null
-            || !spawned.Objects.Spawned.TryGetValue(m.ObjectId, out NetworkObject no)
+        var clientManager = InstanceFinder.ClientManager;
+        if (clientManager == null || clientManager.Objects == null
+            || !clientManager.Objects.Spawned.TryGetValue(m.ObjectId, out NetworkObject no)
             || no == null)
         {
             return false;
@@ -881,7 +881,7 @@ internal sealed class WfFishService
         string first = words.Length > 0 ? words[0].ToLowerInvariant() : "";
 
         var order = LineupOrder();
-        int pages = (order.Count + LineupPage - 1) / LineupPage;
+        int pages = (order.Count + LineupPageSize - 1) / LineupPageSize;
 
         if (first is "off" or "clear")
         {
@@ -899,8 +899,8 @@ internal sealed class WfFishService
                 : int.Parse(first);
             int page = Math.Max(1, Math.Min(pages, asked));
             _lineupPage = page;
-            var slice = order.Skip((page - 1) * LineupPage).Take(LineupPage).ToList();
-            for (int i = 0; i < slice.Count; i++) { shown.Add(Entry(slice[i], Quality.Normal, (page - 1) * LineupPage + i + 1, bodies)); }
+            var slice = order.Skip((page - 1) * LineupPageSize).Take(LineupPageSize).ToList();
+            for (int i = 0; i < slice.Count; i++) { shown.Add(Entry(slice[i], Quality.Normal, (page - 1) * LineupPageSize + i + 1, bodies)); }
             what = $"page {page}/{pages}: {string.Join(", ", slice.Select(d => d.Name))}." +
                 (page < pages ? " Screenshot, then wf.lineup next." : " Last page.");
         }
@@ -939,7 +939,7 @@ internal sealed class WfFishService
         GameObject model = null;
         if (withBody && body != null)
         {
-            try { model = NativeFish.Model("htf:" + body.Value.Body.name, false); }
+            try { model = NativeFish.Model(NativeFish.Prefix + body.Value.Body.name, false); }
             catch (Exception e) { AdapterPlugin.Log.LogWarning($"lineup: no model for {body.Value.Body.name}: {e.Message}"); }
         }
         return new DorlaLix.Runtime.Lineup.Entry { Def = def, Quality = q, Length = len, Label = label, Body = model };

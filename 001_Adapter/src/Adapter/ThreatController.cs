@@ -10,6 +10,7 @@ namespace DorlaLix.Adapter;
 /// respawned a few seconds after the body is gone; a dead body is removed shortly after its hp reaches 0.</summary>
 internal sealed class ThreatController
 {
+    private const float RespawnDelay = 3f;   // seconds between a body gone (or a failed spawn) and the next try
     private Creature? _body;
     private float _respawnAt;
     private float _removeAt = -1f;       // > 0 while a dead tank attack's corpse is fading, then removed for real
@@ -39,7 +40,7 @@ internal sealed class ThreatController
             if (_body != null) { Remove(); }   // gone under us: its fade timer goes with it
             if (Time.time >= _respawnAt)
             {
-                _respawnAt = Time.time + 3f;
+                _respawnAt = Time.time + RespawnDelay;
                 _body = Spawn(tank, tankPos.Value);
                 _lastHp = int.MinValue;   // the first tick after a (re)spawn always reports
             }
@@ -97,6 +98,6 @@ internal sealed class ThreatController
         _body = null;
         _removeAt = -1f;
         _lastHp = int.MinValue;
-        _respawnAt = Time.time + 3f;   // the next one a few seconds after this body is gone
+        _respawnAt = Time.time + RespawnDelay;   // the next one a few seconds after this body is gone
     }
 }

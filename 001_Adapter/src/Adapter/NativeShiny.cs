@@ -88,8 +88,8 @@ namespace DorlaLix.Adapter
         private void MakeKeyUnique(Creature c)
         {
             float w = c._syncedRandomWeight.Value;
-            bool taken = Mathf.Abs(w - 1f) <= 1e-5f || _keys.Any(k => k.Matches(c.ID, w)) || Creature.DeadCreatures.Any(o =>
-                o != null && o != c && o.ID == c.ID && Mathf.Abs(o._syncedRandomWeight.Value - w) <= 1e-5f * Mathf.Max(1f, w));
+            bool taken = WfItemTag.SameWeight(w, 1f) || _keys.Any(k => k.Matches(c.ID, w)) || Creature.DeadCreatures.Any(o =>
+                o != null && o != c && o.ID == c.ID && WfItemTag.SameWeight(o._syncedRandomWeight.Value, w));
             if (!taken) return;
             c._syncedRandomWeight.Value = w * (1.0002f + (float)_rng.Next01() * 0.0008f);
         }

@@ -42,7 +42,7 @@ namespace DorlaLix.Core
         }
 
         /// <summary>Synced weights round-trip through a float save, so "same" allows a relative 1e-5.</summary>
-        internal static bool SameWeight(float key, float weight) => Math.Abs(key - weight) <= 1e-5f * Math.Max(1f, weight);
+        public static bool SameWeight(float key, float weight) => Math.Abs(key - weight) <= 1e-5f * Math.Max(1f, weight);
     }
 
     /// <summary>A How to Fish creature marked shiny, found again in a save by item id and synced weight.</summary>
